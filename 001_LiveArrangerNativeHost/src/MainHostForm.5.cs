@@ -2245,11 +2245,11 @@ namespace LiveArrangerNativeHost
                                         }
                                     }
                                 }
-                                byte[] data = Encoding.UTF8.GetBytes(resp);
-                                string whdr = "HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nAccess-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: *\r\nAccess-Control-Allow-Private-Network: true\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n\r\n";
+                                byte[] dataResp = Encoding.UTF8.GetBytes(resp);
+                                string whdr = "HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nAccess-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: *\r\nAccess-Control-Allow-Private-Network: true\r\nContent-Length: " + dataResp.Length + "\r\nConnection: close\r\n\r\n";
                                 byte[] hdrA = Encoding.ASCII.GetBytes(whdr);
                                 ns.Write(hdrA, 0, hdrA.Length);
-                                ns.Write(data, 0, data.Length);
+                                ns.Write(dataResp, 0, dataResp.Length);
                                 ns.Flush();
                             }
                         }

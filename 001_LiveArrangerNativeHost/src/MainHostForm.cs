@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Linq;
 
@@ -109,7 +112,7 @@ namespace LiveArrangerNativeHost
             cmbBufferSize = new ComboBox { Location = new Point(678, 8), Size = new Size(88, 26), DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Color.FromArgb(10,13,20), ForeColor = Color.White, Font = new Font("Segoe UI", 9f) };
             cmbBufferSize.Items.AddRange(new object[] { "128", "256", "512", "1024", "2048" });
             
-            Button btnSettingsTopLeft = new Button { Text = "SAVE & OK (СОХРАНИТЬ)", Location = new Point(774, 6), Size = new Size(160, 29), BackColor = Color.FromArgb(20, 128, 90), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
+            Button btnSettingsTopLeft = new Button { Text = "SAVE && OK (СОХРАНИТЬ)", Location = new Point(774, 6), Size = new Size(160, 29), BackColor = Color.FromArgb(20, 128, 90), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
             btnSettingsTopLeft.Click += delegate {
                 SavePersistentAudioMidiConfig();
                 // Order on save: persist the config, push the current split to the hooks, then
@@ -285,7 +288,7 @@ namespace LiveArrangerNativeHost
             cmbMidiIn.Enabled = true;
             cmbSplitMidi.Enabled = true;
             cmbMidiCh.Enabled = true;
-            btnSettingsTopLeft.Text = "SAVE & OK (СОХРАНИТЬ)";
+            btnSettingsTopLeft.Text = "SAVE && OK (СОХРАНИТЬ)";
             btnSettingsTopLeft.Enabled = true;
             btnSettingsTopLeft.BackColor = Color.FromArgb(20, 128, 90);
 
@@ -346,9 +349,68 @@ namespace LiveArrangerNativeHost
         public Dictionary<string, bool> channelAudibleState = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase) { { "RIGHT1", true }, { "RIGHT2", true } };
         public Dictionary<string, int> channelVolumeState = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { { "RIGHT1", 108 }, { "RIGHT2", 57 } };
         /// <summary>
-        /// 64 is the middle of the 0–127 MIDI controller range.
+        /// Pan is signed, -64..63, so 0 is the centre (sent as CC10 = 64).
         /// </summary>
-        public Dictionary<string, int> channelPanState = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { { "RIGHT1", 64 }, { "RIGHT2", 64 } };
+        public Dictionary<string, int> channelPanState = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { { "RIGHT1", 0 }, { "RIGHT2", 0 } };
         public int masterVolumeState = 100;
+
+        List<PluginItem> plugins = new List<PluginItem>();
+        string appDir = ""; string configFilePath = "";
+        Dictionary<string, Process> channelProcesses = new Dictionary<string, Process>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> channelOpenedPluginPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> channelOpenedPluginTitles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, bool> channelWindowShowing = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+
+        ComboBox cmbWaveOut, cmbSampleRate, cmbBufferSize, cmbMidiIn, cmbSplitMidi, cmbMidiCh;
+        Label lblStatus, lblMidiLed;
+        ListBox lstPlugins;
+        TextBox txtSearch, txtLog;
+        Button btnOpenSelected, btnAddFolder, btnManageFolders, btnRescan, btnTestNote;
+
+        bool isPopulatingSelectors, isSettingsDialogOpen, allowFormVisible, allowProcessExit, relayBusy, useAltRelayUrl, sawMainStudioApp;
+        /// <summary>
+        /// Set from the scan report task, read by the poll timer.
+        /// </summary>
+        volatile bool reportedScanConfirmed;
+        long lastRelayId;
+        int frameTickCounter, studioMissingChecks;
+        WebClient relayClient;
+        System.Windows.Forms.Timer pollTimer;
+        TcpListener tcpListener;
+
+        [DllImport("winmm.dll")]
+        private static extern uint timeBeginPeriod(uint uPeriod);
+
+        /// <summary>
+        /// The form stays hidden until /show-host-monitor allows it, whoever asks to show it. A
+        /// refused show is still passed on and undone at once: Mono's message loop runs its
+        /// timers only once the main form has been shown.
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            base.SetVisibleCore(value);
+            if (value && !allowFormVisible) base.SetVisibleCore(false);
+        }
+
+        /// <summary>
+        /// The workspace root is Documents\Live Arranger Studio; parts are joined below it.
+        /// </summary>
+        static string GetWorkspacePath(params string[] parts)
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Live Arranger Studio");
+            foreach (string part in parts) path = Path.Combine(path, part);
+            return path;
+        }
+
+        List<string> DiscoverInitialSystemVstFoldersOnC()
+        {
+            return GetDefaultVstDirs();
+        }
+
+        void UpdateTopSplitLedBanner()
+        {
+            lblMidiLed.Text = "СПЛИТ КЛАВИАТУРЫ АКТИВЕН: Левая рука (<= " + WinMmMidiGrabber.CurrentSplitMidi + " / " + WinMmMidiGrabber.FormatNoteName(WinMmMidiGrabber.CurrentSplitMidi) + ") заблокирована от VST | Правая рука -> напрямую в VST";
+            lblMidiLed.ForeColor = Color.FromArgb(140, 185, 255);
+        }
     }
 }

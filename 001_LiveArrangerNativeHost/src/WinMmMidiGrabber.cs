@@ -124,7 +124,7 @@ namespace LiveArrangerNativeHost
                     }
                 }
             } catch {}
-            string[] asioRoots = { @"SOFTWARE\ASIO", @"SOFTWARE\WOW6432Node\SOFTWARE\ASIO" };
+            string[] asioRoots = { @"SOFTWARE\ASIO", @"SOFTWARE\WOW6432Node\ASIO" };
             // Each root is read on its own, so a failure in one does not skip the other.
             foreach (string root in asioRoots) {
                 try {

@@ -445,7 +445,7 @@ namespace AudioCapture
             {
                 return;
             }
-            Thread thread = new Thread(delegate
+            Thread thread = new Thread(() =>
             {
                 try
                 {

@@ -608,6 +608,7 @@ namespace AudioCapture
 
             StartLicenseServer();
             StartResListener();
+            StartFileServer(exeDir);
             LoadEmbeddedResources();
 
             string _exeWeb = Path.Combine(exeDir, StringResources.GetString248());

@@ -203,7 +203,7 @@ namespace LiveArrangerNativeHost
                     }
                     SavePersistentAudioMidiConfig();
                     Log("[FOLDERS] Сохранено " + vstDirs.Count + " папок сканирования VST.");
-                    ScanVstFolders(false);
+                    ScanVstFolders(true);
                 }
             }
         }

@@ -728,7 +728,7 @@ namespace LiveArrangerNativeHost
                                     }
                                     if (changedDirs)
                                     {
-                                        ScanVstFolders(false);
+                                        ScanVstFolders(true);
                                     }
 
                                     Log("[AUTO-SYNC НАСТРОЙКИ] Audio=(" + savedWaveOutDevice + ", " + savedSampleRate + "Hz, Buf=" + savedBufferSize + ") | MIDI=(" + savedMidiInDevice + ") | Split=" + (WinMmMidiGrabber.SplitFilterEnabled ? ("<=" + WinMmMidiGrabber.CurrentSplitMidi + " БЛОК") : "ВЫКЛ"));
@@ -1419,7 +1419,7 @@ namespace LiveArrangerNativeHost
                                 }
                                 else if (urlPath.StartsWith("/rescan-vst"))
                                 {
-                                    ScanVstFolders(false);
+                                    ScanVstFolders(true);
                                     resp = "{" + q + "ok" + q + ":true," + q + "count" + q + ":" + plugins.Count + "}";
                                 }
                                 else if (urlPath.StartsWith("/read-style-file"))

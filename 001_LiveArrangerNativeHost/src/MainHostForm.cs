@@ -235,8 +235,7 @@ namespace LiveArrangerNativeHost
                             vstDirs.Add(dir);
                             SavePersistentAudioMidiConfig();
                             Log("[FOLDER ADDED] Добавлена новая папка: " + dir);
-                            // Rescans with false; the RESCAN VST button passes true.
-                            ScanVstFolders(false);
+                            ScanVstFolders(true);
                         } else Log("[INFO] Папка уже в списке: " + dir);
                     }
                 }

@@ -265,11 +265,7 @@ namespace LiveArrangerNativeHost.Tests
             EnsureStandIn();
             string dir = PluginFolder("instruments", "Nova Lead.vst3", "Warm Piano.vst3", "Glass Bells.vst3");
             Get("/apply-host-settings?addVstDir=" + Q(dir));
-            if (!ScanList().Any(p => (string)p["name"] == "Glass Bells"))
-            {
-                File.Delete(Path.Combine(AppDir, "vst3_scan_result.json"));
-                Get("/rescan-vst");
-            }
+            if (!ScanList().Any(p => (string)p["name"] == "Glass Bells")) Get("/rescan-vst");
             Assert.Contains(ScanList(), p => (string)p["name"] == "Glass Bells");
             return dir;
         }

@@ -132,6 +132,24 @@ namespace LiveArrangerNativeHost.Tests
             Assert.Contains(h.ScanList(), p => (string)p["filePath"] == Path.Combine(dir, "Glass Bells.vst3"));
         }
 
+        [Fact]
+        public void Added_folder_and_rescan_request_scan_again_instead_of_loading_the_cached_scan()
+        {
+            string instruments = h.Instruments();
+            Assert.True(File.Exists(Path.Combine(h.AppDir, "vst3_scan_result.json")), "no cached scan");
+            string added = h.PluginFolder("added-" + Guid.NewGuid().ToString("N").Substring(0, 6), "Lead D.vst3");
+
+            h.Get("/apply-host-settings?addVstDir=" + Q(added));
+            Assert.Contains(h.ScanList(), p => (string)p["filePath"] == Path.Combine(added, "Lead D.vst3"));
+
+            string late = Path.Combine(instruments, "Late Pad " + Guid.NewGuid().ToString("N").Substring(0, 6) + ".vst3");
+            Directory.CreateDirectory(Path.Combine(late, "Contents"));
+            var r = h.GetJson("/rescan-vst");
+            var listed = h.ScanList();
+            Assert.Contains(listed, p => (string)p["filePath"] == late);
+            Assert.Equal(listed.Count, r["count"]);
+        }
+
         static void Hardware(uint wMsg, int status, int data1, int data2)
         {
             typeof(WinMmMidiGrabber).GetMethod("HandleHardwareMidiCallback", BindingFlags.NonPublic | BindingFlags.Static)

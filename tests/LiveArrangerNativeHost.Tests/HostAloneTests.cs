@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using static LiveArrangerNativeHost.Tests.HostFixture;
 
@@ -162,6 +164,44 @@ namespace LiveArrangerNativeHost.Tests
                 Assert.Contains(Cc + " 07 00", got);
                 Assert.DoesNotContain("90 65", got);
                 Assert.DoesNotContain("90 66", got);
+            }
+        }
+
+        [Fact]
+        public void Split_and_midi_button_opens_the_settings_dialog_whose_save_reaches_state_and_config()
+        {
+            var button = h.Field<Button>("btnTestNote");
+            int channel = (int)h.GetJson("/host-audio-midi-state")["currentMidiChannel"];
+            h.Get("/show-host-monitor");
+            try
+            {
+                Assert.True(WaitUntil(() => h.OnUi(() => button.CanSelect)), "monitor not shown");
+                h.Form.BeginInvoke(new Action(() => button.PerformClick()));
+                PluginMidiAudioSettingsDialog dlg = null;
+                Assert.True(WaitUntil(() => (dlg = h.OnUi(() => Application.OpenForms.OfType<PluginMidiAudioSettingsDialog>().FirstOrDefault())) != null, 10000), "no dialog");
+                Func<string, object> control = n => typeof(PluginMidiAudioSettingsDialog).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dlg);
+                h.OnUi(() =>
+                {
+                    ((ComboBox)control("cmbSr")).SelectedItem = "96000";
+                    ((ComboBox)control("cmbBuf")).SelectedItem = "1024";
+                    ((ComboBox)control("cmbSplit")).SelectedIndex = 50 - 24;
+                    ((CheckBox)control("chkSplitEnabled")).Checked = true;
+                    ((ComboBox)control("cmbCh")).SelectedIndex = 2;
+                    dlg.Controls.OfType<Button>().Single(b => b.Text.StartsWith("SAVE && OK")).PerformClick();
+                });
+                Assert.True(WaitUntil(() => !h.Field<bool>("isSettingsDialogOpen")), "dialog still open");
+
+                var s = h.GetJson("/host-audio-midi-state");
+                Assert.Equal(new object[] { 96000, 1024, 50, true, 3 },
+                    new[] { s["currentSampleRate"], s["currentBufferSize"], s["currentSplitMidi"], s["currentSplitEnabled"], s["currentMidiChannel"] });
+                string cfg = File.ReadAllText(Path.Combine(h.AppDir, "host_audio_midi.cfg"));
+                foreach (string line in new[] { "SAMPLERATE=96000", "BUFFERSIZE=1024", "SPLIT=50", "SPLIT_ENABLED=1", "MIDICH=3" })
+                    Assert.Contains(line, cfg);
+            }
+            finally
+            {
+                h.Get("/hide-host-monitor");
+                h.Get("/apply-host-settings?midiCh=" + channel + "&splitEnabled=0");
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -20,6 +21,22 @@ namespace LiveArrangerNativeHost.Tests
         static string Item(long id, string type, string payload)
         {
             return "{\"id\":" + id + ",\"type\":\"" + type + "\",\"payload\":\"" + payload + "\",\"pluginName\":\"\",\"channelKey\":\"\"}";
+        }
+
+        [Fact]
+        public void Scan_report_reaches_the_relay_with_the_scanned_folders_and_plugins()
+        {
+            Assert.True(h.RelayProblem == null, h.RelayProblem);
+            if (h.Relay == null || h.Relay.HasExited) h.StartRelay();
+            string dir = h.Instruments(), report = Path.Combine(Path.GetDirectoryName(h.RelayExe), "report-scan.json");
+            File.Delete(report);
+
+            h.Get("/rescan-vst");
+
+            Dictionary<string, object> r = null;
+            Assert.True(WaitUntil(() => (r = Json(File.ReadAllText(report))) != null, 10000), "no scan report");
+            Assert.Contains(dir, ((object[])r["scannedPaths"]).Cast<string>());
+            Assert.Contains(((object[])r["plugins"]).Select(Obj), p => (string)p["name"] == "Glass Bells" && (string)p["filePath"] == Path.Combine(dir, "Glass Bells.vst3"));
         }
 
         [Fact]

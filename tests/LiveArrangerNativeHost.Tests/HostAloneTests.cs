@@ -33,7 +33,6 @@ namespace LiveArrangerNativeHost.Tests
         public void Added_folder_is_scanned_listing_instruments_but_not_effects_without_plugin_host()
         {
             h.RemoveStandIn(); // the host's own scan (with its effect filter) runs only without it
-            File.Delete(Path.Combine(h.AppDir, "vst3_scan_result.json"));
             string dir = h.PluginFolder("scan-" + Guid.NewGuid().ToString("N").Substring(0, 6),
                 "FabFilter Pro-Q 3.vst3", "Valhalla VintageVerb.vst3", "Patchwork.vst3", "Patchwork Synth.vst3",
                 "Synths/Orbit Strings.vst3", "Synths/Orbit Strings.vst3/Contents/Inner.vst3", "Keys Piano.vst3|file");

@@ -90,6 +90,12 @@ namespace LiveArrangerNativeHost.Tests
             if (!WaitUntil(() => PortOpen(5173), 20000)) RelayProblem = "RelayStandIn did not listen on 5173";
         }
 
+        public void EnsureRelay()
+        {
+            Assert.True(RelayProblem == null, RelayProblem);
+            if (Relay == null || Relay.HasExited) StartRelay();
+        }
+
         public void StopRelay()
         {
             if (Relay == null) return;
@@ -265,7 +271,6 @@ namespace LiveArrangerNativeHost.Tests
             EnsureStandIn();
             string dir = PluginFolder("instruments", "Nova Lead.vst3", "Warm Piano.vst3", "Glass Bells.vst3");
             Get("/apply-host-settings?addVstDir=" + Q(dir));
-            if (!ScanList().Any(p => (string)p["name"] == "Glass Bells")) Get("/rescan-vst");
             Assert.Contains(ScanList(), p => (string)p["name"] == "Glass Bells");
             return dir;
         }

@@ -26,8 +26,7 @@ namespace LiveArrangerNativeHost.Tests
         [Fact]
         public void Scan_report_reaches_the_relay_with_the_scanned_folders_and_plugins()
         {
-            Assert.True(h.RelayProblem == null, h.RelayProblem);
-            if (h.Relay == null || h.Relay.HasExited) h.StartRelay();
+            h.EnsureRelay();
             string dir = h.Instruments(), report = Path.Combine(Path.GetDirectoryName(h.RelayExe), "report-scan.json");
             File.Delete(report);
 
@@ -42,8 +41,7 @@ namespace LiveArrangerNativeHost.Tests
         [Fact]
         public void Relay_item_is_acted_on_once_even_when_served_again()
         {
-            Assert.True(h.RelayProblem == null, h.RelayProblem);
-            if (h.Relay == null || h.Relay.HasExited) h.StartRelay();
+            h.EnsureRelay();
             using (var tap = new PipeTap("T5RELAY"))
             {
                 long id;

@@ -127,9 +127,25 @@ namespace LiveArrangerNativeHost
                                 string urlPath = reqParts.Length > 1 ? reqParts[1] : "/";
                                 string resp = "{" + q + "ok" + q + ":true}";
 
+                                // A browser names the calling page in Origin: only the web app's pages
+                                // (on this machine, or on the relay's site) may drive the host.
+                                string headText = hdrEnd >= 0 ? reqFull.Substring(0, hdrEnd) : reqFull;
+                                string origin = Regex.Match(headText, @"\r\nOrigin:[ \t]*([^\r\n]*)", RegexOptions.IgnoreCase).Groups[1].Value.Trim();
+                                string relayOrigin = relayBaseUrl.TrimEnd('/');
+                                Uri originUri;
+                                if (origin.Length > 0 && !(Uri.TryCreate(origin, UriKind.Absolute, out originUri) && originUri.IsLoopback) &&
+                                    origin != relayOrigin && origin != relayOrigin.Replace("ais-dev-", "ais-pre-") && origin != relayOrigin.Replace("ais-pre-", "ais-dev-"))
+                                {
+                                    byte[] denyB = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                                    ns.Write(denyB, 0, denyB.Length);
+                                    ns.Flush();
+                                    continue;
+                                }
+                                string corsOrigin = origin.Length > 0 ? "Access-Control-Allow-Origin: " + origin + "\r\nVary: Origin\r\n" : "";
+
                                 if (method == "OPTIONS")
                                 {
-                                    string prefl = "HTTP/1.1 204 No Content\r\nAccess-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: *\r\nAccess-Control-Allow-Private-Network: true\r\nAccess-Control-Max-Age: 86400\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
+                                    string prefl = "HTTP/1.1 204 No Content\r\n" + corsOrigin + "Access-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: *\r\nAccess-Control-Allow-Private-Network: true\r\nAccess-Control-Max-Age: 86400\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
                                     byte[] preflB = Encoding.ASCII.GetBytes(prefl);
                                     ns.Write(preflB, 0, preflB.Length);
                                     ns.Flush();
@@ -510,7 +526,7 @@ namespace LiveArrangerNativeHost
                                     catch { }
                                     try { if (singleInstanceMutex != null) singleInstanceMutex.ReleaseMutex(); } catch { }
                                     byte[] dataSd = Encoding.UTF8.GetBytes("{" + q + "ok" + q + ":true}");
-                                    string whdrSd = "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nAccess-Control-Allow-Origin: *\r\nContent-Length: " + dataSd.Length + "\r\nConnection: close\r\n\r\n";
+                                    string whdrSd = "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\n" + corsOrigin + "Content-Length: " + dataSd.Length + "\r\nConnection: close\r\n\r\n";
                                     ns.Write(Encoding.ASCII.GetBytes(whdrSd), 0, whdrSd.Length);
                                     ns.Write(dataSd, 0, dataSd.Length);
                                     ns.Flush();
@@ -2246,7 +2262,7 @@ namespace LiveArrangerNativeHost
                                     }
                                 }
                                 byte[] dataResp = Encoding.UTF8.GetBytes(resp);
-                                string whdr = "HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nAccess-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: *\r\nAccess-Control-Allow-Private-Network: true\r\nContent-Length: " + dataResp.Length + "\r\nConnection: close\r\n\r\n";
+                                string whdr = "HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\n" + corsOrigin + "Access-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: *\r\nAccess-Control-Allow-Private-Network: true\r\nContent-Length: " + dataResp.Length + "\r\nConnection: close\r\n\r\n";
                                 byte[] hdrA = Encoding.ASCII.GetBytes(whdr);
                                 ns.Write(hdrA, 0, hdrA.Length);
                                 ns.Write(dataResp, 0, dataResp.Length);

@@ -164,21 +164,27 @@ namespace LiveArrangerNativeHost.Tests
 
         static string Send(string method, string pathAndQuery, string body, int timeoutMs)
         {
+            string resp = Exchange(method, pathAndQuery, body, "", timeoutMs);
+            Assert.StartsWith("HTTP/1.1 200", resp);
+            int sep = resp.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            return sep < 0 ? "" : resp.Substring(sep + 4);
+        }
+
+        /// <summary>The whole response (head and body); 'headers' are extra lines, each ending in CRLF.</summary>
+        public static string Exchange(string method, string pathAndQuery, string body, string headers, int timeoutMs = 30000)
+        {
             using (var c = new TcpClient { ReceiveTimeout = timeoutMs, SendTimeout = timeoutMs })
             {
                 if (!c.ConnectAsync("127.0.0.1", 18881).Wait(timeoutMs)) throw new TimeoutException("connect");
                 byte[] b = Encoding.UTF8.GetBytes(body ?? "");
-                string head = method + " " + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1:18881\r\nConnection: close\r\n" +
+                string head = method + " " + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1:18881\r\nConnection: close\r\n" + headers +
                               (body != null ? "Content-Type: text/plain\r\nContent-Length: " + b.Length + "\r\n" : "") + "\r\n";
                 byte[] req = Encoding.ASCII.GetBytes(head).Concat(b).ToArray();
                 NetworkStream ns = c.GetStream();
-                ns.Write(req, 0, req.Length); // one write: the host reads the head in one go
+                ns.Write(req, 0, req.Length);
                 var ms = new MemoryStream();
                 ns.CopyTo(ms);
-                string resp = Encoding.UTF8.GetString(ms.ToArray());
-                Assert.StartsWith("HTTP/1.1 200", resp);
-                int sep = resp.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                return sep < 0 ? "" : resp.Substring(sep + 4);
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 

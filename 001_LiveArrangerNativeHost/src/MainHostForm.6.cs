@@ -125,7 +125,15 @@ namespace LiveArrangerNativeHost
                 string objTag = "{" + q + "id" + q + ":";
                 while ((pos = res.IndexOf(objTag, pos)) >= 0)
                 {
-                    int endBrace = res.IndexOf("}", pos);
+                    // The item ends at the first '}' outside a string: a payload may hold braces.
+                    int endBrace = -1;
+                    bool inString = false;
+                    for (int i = pos; i < res.Length && endBrace < 0; i++)
+                    {
+                        if (res[i] == '\\') i++;
+                        else if (res[i] == '"') inString = !inString;
+                        else if (res[i] == '}' && !inString) endBrace = i;
+                    }
                     if (endBrace < 0) break;
                     string itemObj = res.Substring(pos, endBrace - pos + 1);
 

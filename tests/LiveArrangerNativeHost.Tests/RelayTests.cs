@@ -42,6 +42,11 @@ namespace LiveArrangerNativeHost.Tests
         public void Relay_item_is_acted_on_once_even_when_served_again()
         {
             h.EnsureRelay();
+            string map = "{\"60\":62}|{\"64\":65}", mapFile = Path.Combine(h.AppDir, "vst_scaler_map.txt");
+            using (var wc = new WebClient())
+                wc.UploadValues("http://localhost:5173/api/vst/bridge-push", new NameValueCollection { { "type", "SCALER_MAP" }, { "payload", map } });
+            Assert.True(WaitUntil(() => File.ReadAllText(mapFile) == map, 10000), "payload with braces not applied whole");
+
             using (var tap = new PipeTap("T5RELAY"))
             {
                 long id;

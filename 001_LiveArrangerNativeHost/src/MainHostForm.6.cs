@@ -251,7 +251,9 @@ namespace LiveArrangerNativeHost
                                 int valEnd = firstQuote + 1;
                                 while (valEnd < rawJson.Length)
                                 {
-                                    if (rawJson[valEnd] == '"' && rawJson[valEnd - 1] != '\\') break;
+                                    // An escape takes the character after it, so "C:\\" still ends at its quote.
+                                    if (rawJson[valEnd] == '\\') { valEnd += 2; continue; }
+                                    if (rawJson[valEnd] == '"') break;
                                     valEnd++;
                                 }
                                 if (valEnd < rawJson.Length)

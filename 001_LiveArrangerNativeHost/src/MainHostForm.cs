@@ -259,7 +259,8 @@ namespace LiveArrangerNativeHost
             panelLoader.Controls.AddRange(new Control[] { btnOpenSelected, btnAddFolder, btnManageFolders, btnRescan, btnTestNote, txtSearch });
 
             // Панель списка
-            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 240 };
+            // Sized to the window before the splitter is placed: a distance past the container's height throws.
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Size = ClientSize, SplitterDistance = 240 };
             lstPlugins = new ListBox { Dock = DockStyle.Fill, BackColor = Color.FromArgb(10, 13, 20), ForeColor = Color.FromArgb(220, 235, 255), Font = new Font("Consolas", 9.5f), BorderStyle = BorderStyle.FixedSingle };
             lstPlugins.DoubleClick += delegate {
                 PluginItem item = lstPlugins.SelectedItem as PluginItem;

@@ -287,8 +287,9 @@ namespace LiveArrangerNativeHost
                                 curlPsi.Arguments = "-f -s -L -o \"" + zip3 + "\" \"" + u + "\"";
                                 curlPsi.CreateNoWindow = true;
                                 curlPsi.UseShellExecute = false;
-                                using (Process p = Process.Start(curlPsi)) p.WaitForExit(10000);
-                                if (File.Exists(zip3) && new FileInfo(zip3).Length > 100000) { downloaded = true; break; }
+                                bool curlExited;
+                                using (Process p = Process.Start(curlPsi)) curlExited = p.WaitForExit(10000);
+                                if (curlExited && File.Exists(zip3) && new FileInfo(zip3).Length > 100000) { downloaded = true; break; }
                             } catch {}
                         }
                     }
@@ -333,8 +334,9 @@ namespace LiveArrangerNativeHost
                                 curlPsi.Arguments = "-f -s -L -o \"" + zip2 + "\" \"" + u + "\"";
                                 curlPsi.CreateNoWindow = true;
                                 curlPsi.UseShellExecute = false;
-                                using (Process p = Process.Start(curlPsi)) p.WaitForExit(10000);
-                                if (File.Exists(zip2) && new FileInfo(zip2).Length > 100000) { downloaded = true; break; }
+                                bool curlExited;
+                                using (Process p = Process.Start(curlPsi)) curlExited = p.WaitForExit(10000);
+                                if (curlExited && File.Exists(zip2) && new FileInfo(zip2).Length > 100000) { downloaded = true; break; }
                             } catch {}
                         }
                     }

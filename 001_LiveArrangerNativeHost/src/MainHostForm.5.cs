@@ -89,6 +89,8 @@ namespace LiveArrangerNativeHost
                             var ms = new System.IO.MemoryStream();
                             var tmp = new byte[65536];
                             int n = ns.Read(tmp, 0, tmp.Length);
+                            // The head may come in more than one read: read on until its blank line.
+                            while (n > 0 && n < tmp.Length && System.Text.Encoding.ASCII.GetString(tmp, 0, n).IndexOf("\r\n\r\n") < 0) { int more = ns.Read(tmp, n, tmp.Length - n); if (more <= 0) break; n += more; }
                             if (n > 0)
                             {
                                     ms.Write(tmp, 0, n);
@@ -2095,7 +2097,6 @@ namespace LiveArrangerNativeHost
                                     }
                                     
                                     bool isSelectingNewDir = (!string.IsNullOrEmpty(requestDir) && System.IO.Directory.Exists(requestDir) &&
-                                                              !string.IsNullOrEmpty(activeSf2Path) &&
                                                               !string.Equals(requestDir.TrimEnd('\\'), activeSf2Path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
 
                                     // If cached C# catalog exists, return it instantly (unless a manual RESCAN or NEW dir selection is requested)

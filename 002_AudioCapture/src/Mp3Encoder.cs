@@ -50,7 +50,7 @@ namespace AudioCapture{
 
                     IntPtr mixFmt;
                     r=audioClient.GetMixFormat(out mixFmt);
-                    if(r!=0||mixFmt==IntPtr.Zero)return false;
+                    if(r!=0||mixFmt==IntPtr.Zero){ReleaseInterfaces();return false;}
                     var wf=(LiveArrangerStudioApp.WAVEFORMATEX)Marshal.PtrToStructure(mixFmt,typeof(LiveArrangerStudioApp.WAVEFORMATEX));
                     sampleRate=(int)wf.nSamplesPerSec;
                     channelCount=wf.nChannels;
@@ -63,11 +63,12 @@ namespace AudioCapture{
                     // The loopback flag makes a render endpoint deliver what it is playing. The
                     // device's own mix format is used, so no conversion is requested.
                     r=audioClient.Initialize(0/*SHARED*/,0x00020000/*LOOPBACK*/,duration,0,mixFmt,IntPtr.Zero);
-                    if(r!=0)return false;
+                    Marshal.FreeCoTaskMem(mixFmt);
+                    if(r!=0){ReleaseInterfaces();return false;}
 
                     Guid iid2=AudioCaptureClientIid;
                     r=audioClient.GetService(iid2,out captureClientPtr);
-                    if(r!=0||captureClientPtr==IntPtr.Zero)return false;
+                    if(r!=0||captureClientPtr==IntPtr.Zero){ReleaseInterfaces();return false;}
                     captureClient=(LiveArrangerStudioApp.IAudioCaptureClient)Marshal.GetObjectForIUnknown(captureClientPtr);
 
                     pcmStream=new MemoryStream();
@@ -316,6 +317,7 @@ namespace AudioCapture{
             if(wav==null||wav.Length<=44||String.IsNullOrEmpty(path))return false;
             bool started=false;
             IntPtr inType=IntPtr.Zero,outType=IntPtr.Zero;
+            LiveArrangerStudioApp.IMFSinkWriter writer=null;
             try{
                 // Offsets 22, 24 and 34 are the channel count, sample rate and bits per sample in
                 // the canonical 44-byte header that BuildWav writes.
@@ -323,9 +325,9 @@ namespace AudioCapture{
                 uint rate=BitConverter.ToUInt32(wav,24);
                 uint bits=BitConverter.ToUInt16(wav,34);
                 if(channels==0)channels=2;
-                // Only 48000 and 44100 are passed through. Any other rate is declared to the
-                // encoder as 48000.
-                if(rate!=48000&&rate!=44100)rate=48000;
+                // The encoder takes only 48000 and 44100. Any other rate fails here, so the caller
+                // converts the file another way instead of playing it at the wrong speed.
+                if(rate!=48000&&rate!=44100)return false;
                 if(bits==0)bits=16;
 
                 int dataStart=44;
@@ -353,7 +355,6 @@ namespace AudioCapture{
                 // Any existing file is removed first. If the delete fails, the sink writer
                 // creation decides the outcome.
                 try{if(System.IO.File.Exists(path))System.IO.File.Delete(path);}catch{}
-                LiveArrangerStudioApp.IMFSinkWriter writer;
                 hr=MFCreateSinkWriterFromURL(path,IntPtr.Zero,IntPtr.Zero,out writer);
                 if(hr!=0||writer==null)return false;
 
@@ -427,12 +428,15 @@ namespace AudioCapture{
 
                 hr=writer.Finalize_();
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(writer);
+                writer=null;
                 // Success needs a good finalize and an output file larger than 128 bytes.
                 return hr==0&&System.IO.File.Exists(path)&&new System.IO.FileInfo(path).Length>128;
             }catch{
                 return false;
             }finally{
-                // Both media types are released here on every path, including early returns.
+                // The writer (unless released above) and both media types are released here on
+                // every path, including early returns.
+                if(writer!=null)System.Runtime.InteropServices.Marshal.ReleaseComObject(writer);
                 if(outType!=IntPtr.Zero)System.Runtime.InteropServices.Marshal.Release(outType);
                 if(inType!=IntPtr.Zero)System.Runtime.InteropServices.Marshal.Release(inType);
                 if(started)

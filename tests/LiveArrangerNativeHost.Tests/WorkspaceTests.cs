@@ -91,10 +91,10 @@ namespace LiveArrangerNativeHost.Tests
             h.Get("/write-workspace-file?dir=" + Q(dir) + "&name=Saved.sty&b64=" + Q(B64(a)));
             h.Get("/write-workspace-file?dir=" + Q(dir) + "&name=Saved.sty&append=1&b64=" + Q(B64(b)));
             Assert.Contains("Saved.sty", catalog("").Keys);
-            Assert.Equal(B64(a.Concat(b).ToArray()), h.GetJson("/read-style-file?path=" + Q(Path.Combine(dir, "Saved.sty")))["b64"]);
+            string read = "/read-style-file?path=" + Q(Path.Combine(dir, "Saved.sty"));
+            Assert.Equal(B64(a.Concat(b).ToArray()), h.GetJson(read)["b64"]);
 
             // Only the web app's pages may call from a browser: a page of another site is refused.
-            string read = "/read-style-file?path=" + Q(Path.Combine(dir, "Saved.sty"));
             Assert.StartsWith("HTTP/1.1 403", Exchange("GET", read, null, "Origin: https://elsewhere.example\r\n"));
             string fromApp = Exchange("GET", read, null, "Origin: http://localhost:5173\r\n");
             Assert.StartsWith("HTTP/1.1 200", fromApp);

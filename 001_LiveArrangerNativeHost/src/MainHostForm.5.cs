@@ -1097,7 +1097,7 @@ namespace LiveArrangerNativeHost
                                                     try
                                                     {
                                                         string selectedDir = System.IO.Path.GetDirectoryName(selectedFullPath);
-                                                        if (!string.IsNullOrEmpty(selectedDir)) System.IO.File.WriteAllText(lastExportDirFile, selectedDir, System.Text.Encoding.UTF8);
+                                                        if (!string.IsNullOrEmpty(selectedDir)) { AddUserChosenFolder(selectedDir); System.IO.File.WriteAllText(lastExportDirFile, selectedDir, System.Text.Encoding.UTF8); }
                                                     }
                                                     catch { }
                                                 }
@@ -1131,6 +1131,7 @@ namespace LiveArrangerNativeHost
                                     {
                                         try
                                         {
+                                            CheckInsideWritableFolder(savePath);
                                             string dirPart = System.IO.Path.GetDirectoryName(savePath);
                                             if (!string.IsNullOrEmpty(dirPart) && !System.IO.Directory.Exists(dirPart)) System.IO.Directory.CreateDirectory(dirPart);
                                             byte[] rawData = Convert.FromBase64String(b64);
@@ -1155,6 +1156,7 @@ namespace LiveArrangerNativeHost
                                     {
                                         try
                                         {
+                                            CheckInsideWritableFolder(wavPath);
                                             // Remove any previous target WAV file
                                             if (System.IO.File.Exists(wavPath)) System.IO.File.Delete(wavPath);
 
@@ -1239,6 +1241,7 @@ namespace LiveArrangerNativeHost
                                     catch { }
                                     if (!string.IsNullOrEmpty(selectedPath))
                                     {
+                                        AddUserChosenFolder(selectedPath);
                                         // Сохраняем выбранный путь папки LAS в памяти и глобальном конфиге (и текстовом файле для обратной совместимости)
                                         try
                                         {
@@ -1374,6 +1377,7 @@ namespace LiveArrangerNativeHost
                                     catch { }
                                     if (!string.IsNullOrEmpty(selectedPath))
                                     {
+                                        AddUserChosenFolder(selectedPath);
                                         // Сохраняем выбранный путь AUTO VOICE Presets в глобальном конфиге и памяти
                                         UpdateMasterConfigPathField("autoVoicePresetsPath", selectedPath);
                                         try
@@ -1395,6 +1399,7 @@ namespace LiveArrangerNativeHost
                                     string styleNameHint = ExtractQueryParam(urlPath, "style");
                                     string b64 = ExtractQueryParam(urlPath, "b64");
                                     try {
+                                        CheckInsideWritableFolder(destDir);
                                         if (!System.IO.Directory.Exists(destDir)) System.IO.Directory.CreateDirectory(destDir);
                                         if (!string.IsNullOrEmpty(b64)) {
                                             byte[] bytes = Convert.FromBase64String(b64);
@@ -1574,6 +1579,7 @@ namespace LiveArrangerNativeHost
                                     catch { }
                                     if (!string.IsNullOrEmpty(selectedPath))
                                     {
+                                        AddUserChosenFolder(selectedPath);
                                         string folderName = new System.IO.DirectoryInfo(selectedPath).Name;
                                         resp = "{" + q + "ok" + q + ":true," + q + "path" + q + ":" + q + EscapeJson(selectedPath) + q + "," + q + "folderName" + q + ":" + q + EscapeJson(folderName) + q + "}";
                                     }
@@ -1596,6 +1602,7 @@ namespace LiveArrangerNativeHost
                                         string b64Param = ExtractQueryParam(urlPath, "b64");
 
                                         string targetFolder = !string.IsNullOrEmpty(dirParam) ? dirParam : System.IO.Path.Combine(GetWorkspacePath(), subParam);
+                                        CheckInsideWritableFolder(targetFolder);
                                         if (!System.IO.Directory.Exists(targetFolder)) System.IO.Directory.CreateDirectory(targetFolder);
                                         string fullPath = System.IO.Path.Combine(targetFolder, nameParam);
 
@@ -1671,6 +1678,7 @@ namespace LiveArrangerNativeHost
                                     catch { }
                                     if (!string.IsNullOrEmpty(picked) && System.IO.Directory.Exists(picked))
                                     {
+                                        AddUserChosenFolder(picked);
                                         var sbF = new StringBuilder("[");
                                         bool ffirst = true;
                                         string[] fp = System.IO.Directory.GetFiles(picked, "*.*", System.IO.SearchOption.AllDirectories);

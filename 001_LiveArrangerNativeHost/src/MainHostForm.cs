@@ -402,6 +402,23 @@ namespace LiveArrangerNativeHost
             return path;
         }
 
+        // Folders the user chose in this host's dialogs since it started; requests write only there or in the workspace.
+        static readonly List<string> userChosenFolders = new List<string>();
+
+        static void AddUserChosenFolder(string folder)
+        {
+            lock (userChosenFolders) userChosenFolders.Add(folder);
+        }
+
+        static void CheckInsideWritableFolder(string path)
+        {
+            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            lock (userChosenFolders)
+                foreach (string folder in userChosenFolders.Concat(new[] { GetWorkspacePath() }))
+                    if (full.StartsWith(Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
+            throw new UnauthorizedAccessException("Not in the workspace or a chosen folder: " + path);
+        }
+
         List<string> DiscoverInitialSystemVstFoldersOnC()
         {
             return GetDefaultVstDirs();

@@ -376,7 +376,7 @@ namespace LiveArrangerNativeHost.Tests
             string banks = Path.Combine(h.Home, "Banks A");
             Directory.CreateDirectory(banks);
             File.WriteAllText(Path.Combine(banks, "bank-index.json"), "{}");
-            string wav = Path.Combine(h.Home, "render", "song " + Guid.NewGuid().ToString("N") + ".wav");
+            string wav = Path.Combine(h.Home, "Live Arranger Studio", "Recordings", "song " + Guid.NewGuid().ToString("N") + ".wav");
             int ms = h.Log("sampler").Count;
 
             var d = h.GetJson("/set-json-dir?dir=" + Q(banks));
@@ -397,17 +397,20 @@ namespace LiveArrangerNativeHost.Tests
             string banks = Path.Combine(h.Home, "Banks B"), sub = Path.Combine(banks, "S Premium V3");
             Directory.CreateDirectory(sub);
             File.WriteAllText(Path.Combine(sub, "bank-index.json"), "{}");
-            string wav = Path.Combine(h.Home, "never.wav");
+            string wav = Path.Combine(h.Home, "Live Arranger Studio", "never.wav"), outside = Path.Combine(h.Home, "kept.txt");
+            File.WriteAllText(outside, "kept");
             int ms = h.Log("sampler").Count;
 
             Assert.Equal(false, h.GetJson("/render-song-wav?path=" + Q(wav))["ok"]);  // no schedule
             Assert.Equal(false, Json(h.Post("/render-song-wav", "TEMPO|90"))["ok"]);  // no path
+            Assert.Equal(false, Json(h.Post("/render-song-wav?path=" + Q(outside), "TEMPO|90"))["ok"]);  // outside the workspace
             h.Get("/sampler");
             Assert.Equal(sub, h.GetJson("/set-json-dir?dir=" + Q(banks))["dir"]);
 
             Assert.True(h.WaitForLog("sampler", ms, "SET_JSON_DIR|" + sub));
             Assert.Equal(new[] { "SET_JSON_DIR|" + sub }, h.LogSince("sampler", ms));
             Assert.False(File.Exists(wav));
+            Assert.Equal("kept", File.ReadAllText(outside));
         }
     }
 }

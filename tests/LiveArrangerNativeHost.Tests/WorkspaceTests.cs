@@ -73,7 +73,7 @@ namespace LiveArrangerNativeHost.Tests
         [Fact]
         public void Styles_catalog_is_cached_until_rescan_or_a_write_and_style_files_round_trip()
         {
-            string dir = NewDir("styles");
+            string dir = NewDir(Path.Combine("Live Arranger Studio", "Styles", "styles")), other = NewDir("elsewhere");
             Write(Path.Combine(dir, "Pop_T128.sty"), "s");
             Write(Path.Combine(dir, "Ballads", "Slow Ballad.prs"), "p");
             Write(Path.Combine(dir, "Mine.las"), "l");
@@ -93,6 +93,8 @@ namespace LiveArrangerNativeHost.Tests
             Assert.Contains("Saved.sty", catalog("").Keys);
             string read = "/read-style-file?path=" + Q(Path.Combine(dir, "Saved.sty"));
             Assert.Equal(B64(a.Concat(b).ToArray()), h.GetJson(read)["b64"]);
+            Assert.Equal(false, h.GetJson("/write-workspace-file?dir=" + Q(other) + "&name=Saved.sty&b64=" + Q(B64(a)))["ok"]);
+            Assert.False(File.Exists(Path.Combine(other, "Saved.sty")));
 
             // Only the web app's pages may call from a browser: a page of another site is refused.
             Assert.StartsWith("HTTP/1.1 403", Exchange("GET", read, null, "Origin: https://elsewhere.example\r\n"));
@@ -102,7 +104,7 @@ namespace LiveArrangerNativeHost.Tests
         }
 
         [Fact]
-        public void AutoVoice_presets_are_saved_to_both_files_and_loaded_and_an_empty_payload_is_refused()
+        public void AutoVoice_presets_are_saved_to_both_files_and_loaded_and_an_empty_payload_or_a_folder_outside_the_workspace_is_refused()
         {
             string dir = Path.Combine(h.Home, "Live Arranger Studio", "AutoVoicePresets");
             string json = "{\"Pop 8Beat\":{\"right1\":\"" + Guid.NewGuid() + "\"}}";
@@ -112,15 +114,18 @@ namespace LiveArrangerNativeHost.Tests
             Assert.Equal(Path.Combine(dir, "Pop 8Beat.autovoice.json"), saved["savedPath"]);
             Assert.Equal(json, File.ReadAllText(Path.Combine(dir, "Pop 8Beat.autovoice.json")));
             Assert.Equal(json, h.Get("/load-autovoice-presets"));
+            string other = NewDir("elsewhere");
+            Assert.Equal(false, h.GetJson("/save-autovoice-presets?dir=" + Q(other) + "&style=x&b64=" + Q(B64(Encoding.UTF8.GetBytes(json))))["ok"]);
+            Assert.Empty(Directory.GetFiles(other));
             Assert.Equal(false, h.GetJson("/save-autovoice-presets?style=Empty")["ok"]);
             Assert.False(File.Exists(Path.Combine(dir, "Empty.autovoice.json")));
             Assert.Equal(json, h.Get("/load-autovoice-presets"));
         }
 
         [Fact]
-        public void Binary_export_writes_the_posted_bytes_into_a_new_folder_and_no_data_is_refused()
+        public void Binary_export_writes_the_posted_bytes_into_a_new_folder_and_no_data_or_a_path_outside_the_workspace_is_refused()
         {
-            string path = Path.Combine(h.Home, "export-" + Guid.NewGuid().ToString("N"), "Song.mid");
+            string path = Path.Combine(h.Home, "Live Arranger Studio", "Recordings", "export-" + Guid.NewGuid().ToString("N"), "Song.mid");
             byte[] data = { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6 };
 
             var r = Json(h.Post("/save-binary-export?path=" + Q(path), B64(data)));
@@ -128,6 +133,9 @@ namespace LiveArrangerNativeHost.Tests
             Assert.Equal(true, r["ok"]);
             Assert.Equal(data.Length, r["size"]);
             Assert.Equal(data, File.ReadAllBytes(path));
+            string outside = Path.Combine(NewDir("elsewhere"), "Song.mid");
+            Assert.Equal(false, Json(h.Post("/save-binary-export?path=" + Q(outside), B64(data)))["ok"]);
+            Assert.False(File.Exists(outside));
             string none = Path.Combine(h.Home, "export-none", "None.mid");
             Assert.Equal(false, Json(h.Post("/save-binary-export?path=" + Q(none), ""))["ok"]);
             Assert.False(File.Exists(none));

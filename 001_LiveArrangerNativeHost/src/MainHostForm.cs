@@ -403,7 +403,7 @@ namespace LiveArrangerNativeHost
         }
 
         // Folders the user chose in this host's dialogs since it started; requests write only there or in the workspace.
-        static readonly List<string> userChosenFolders = new List<string>();
+        static readonly HashSet<string> userChosenFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         static void AddUserChosenFolder(string folder)
         {
@@ -412,10 +412,11 @@ namespace LiveArrangerNativeHost
 
         static void CheckInsideWritableFolder(string path)
         {
-            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            Func<string, string> asFolder = p => Path.GetFullPath(p).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string full = asFolder(path);
             lock (userChosenFolders)
                 foreach (string folder in userChosenFolders.Concat(new[] { GetWorkspacePath() }))
-                    if (full.StartsWith(Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
+                    if (full.StartsWith(asFolder(folder), StringComparison.OrdinalIgnoreCase)) return;
             throw new UnauthorizedAccessException("Not in the workspace or a chosen folder: " + path);
         }
 

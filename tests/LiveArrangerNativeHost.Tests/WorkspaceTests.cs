@@ -107,15 +107,15 @@ namespace LiveArrangerNativeHost.Tests
         public void AutoVoice_presets_are_saved_to_both_files_and_loaded_and_an_empty_payload_or_a_folder_outside_the_workspace_is_refused()
         {
             string dir = Path.Combine(h.Home, "Live Arranger Studio", "AutoVoicePresets");
-            string json = "{\"Pop 8Beat\":{\"right1\":\"" + Guid.NewGuid() + "\"}}";
+            string json = "{\"Pop 8Beat\":{\"right1\":\"" + Guid.NewGuid() + "\"}}", b64 = Q(B64(Encoding.UTF8.GetBytes(json)));
 
-            var saved = h.GetJson("/save-autovoice-presets?style=" + Q("Pop 8Beat") + "&b64=" + Q(B64(Encoding.UTF8.GetBytes(json))));
+            var saved = h.GetJson("/save-autovoice-presets?style=" + Q("Pop 8Beat") + "&b64=" + b64);
 
             Assert.Equal(Path.Combine(dir, "Pop 8Beat.autovoice.json"), saved["savedPath"]);
             Assert.Equal(json, File.ReadAllText(Path.Combine(dir, "Pop 8Beat.autovoice.json")));
             Assert.Equal(json, h.Get("/load-autovoice-presets"));
             string other = NewDir("elsewhere");
-            Assert.Equal(false, h.GetJson("/save-autovoice-presets?dir=" + Q(other) + "&style=x&b64=" + Q(B64(Encoding.UTF8.GetBytes(json))))["ok"]);
+            Assert.Equal(false, h.GetJson("/save-autovoice-presets?dir=" + Q(other) + "&style=x&b64=" + b64)["ok"]);
             Assert.Empty(Directory.GetFiles(other));
             Assert.Equal(false, h.GetJson("/save-autovoice-presets?style=Empty")["ok"]);
             Assert.False(File.Exists(Path.Combine(dir, "Empty.autovoice.json")));
@@ -136,7 +136,7 @@ namespace LiveArrangerNativeHost.Tests
             string outside = Path.Combine(NewDir("elsewhere"), "Song.mid");
             Assert.Equal(false, Json(h.Post("/save-binary-export?path=" + Q(outside), B64(data)))["ok"]);
             Assert.False(File.Exists(outside));
-            string none = Path.Combine(h.Home, "export-none", "None.mid");
+            string none = Path.Combine(h.Home, "Live Arranger Studio", "Recordings", "export-none", "None.mid");
             Assert.Equal(false, Json(h.Post("/save-binary-export?path=" + Q(none), ""))["ok"]);
             Assert.False(File.Exists(none));
         }

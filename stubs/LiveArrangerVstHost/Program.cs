@@ -1,5 +1,5 @@
 // Stand-in for LiveArrangerVstHost.exe, the plugin host program that the native host
-// (001_LiveArrangerNativeHost) starts. It plays no real plugin. It serves the named pipe of its
+// (LiveArrangerNativeHost) starts. It plays no real plugin. It serves the named pipe of its
 // role, logs each MIDI message / command it receives as one line to
 // LiveArrangerVstHost_<CH or sampler>.log in appDir, keeps its split hook file
 // (vst_split_hook_<pid>.bin), sums a sine for each held note into vst_pcm_<CH>.bin, answers the

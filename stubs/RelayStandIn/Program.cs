@@ -1,5 +1,5 @@
 // Stand-in for the web app's relay server (http://localhost:5173) used by the native host
-// (001_LiveArrangerNativeHost). The real relay belongs to the web app and is not part of this project.
+// (LiveArrangerNativeHost). The real relay belongs to the web app and is not part of this project.
 // What it does:
 //   POST /api/vst/bridge-push   (web app side) queues one item {type,payload,pluginName,channelKey},
 //                               numbered 1,2,3,... -> {"ok":true,"id":N}; 400 {"ok":false} without type.

@@ -207,7 +207,7 @@ namespace LiveArrangerNativeHost
         private void EnsurePortableVstHost()
         {
             try {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls | (SecurityProtocolType)12288;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls | SecurityProtocolType.Tls13;
             } catch { }
 
             string savihost3Dir = Path.Combine(appDir, "savihost3x64");

@@ -77,7 +77,7 @@ namespace LiveArrangerNativeHost
             try
             {
                 ServicePointManager.SecurityProtocol =
-                    SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                    SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 ServicePointManager.DefaultConnectionLimit = 64;
             }
             catch { }

@@ -44,7 +44,7 @@ namespace LiveArrangerNativeHost
 
             // ПРИНУДИТЕЛЬНАЯ ПОДДЕРЖКА TLS 1.2 ДЛЯ ИДЕАЛЬНОЙ СВЯЗИ С CLOUD RELAY HTTPS!
             try {
-                System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)12288 | System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls13 | System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls;
                 // A server certificate is accepted only when SslPolicyErrors is None, so any chain
                 // or name error fails the HTTPS request.
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate(object s, System.Security.Cryptography.X509Certificates.X509Certificate c, System.Security.Cryptography.X509Certificates.X509Chain ch, System.Net.Security.SslPolicyErrors e) { return e == System.Net.Security.SslPolicyErrors.None; };

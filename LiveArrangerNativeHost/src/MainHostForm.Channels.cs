@@ -86,17 +86,17 @@ namespace LiveArrangerNativeHost
             }
 
             // Calculate final
-            int panU8 = Math.Max(-64, Math.Min(63, pan));
+            int clampedPan = Math.Max(-64, Math.Min(63, pan));
             // The fader is vol/95, clamped to 0..2.5, and forced to 0 when muted. For example, vol
             // 108 gives 1.137 and vol 57 gives 0.6.
             float audioFader = (!audible || vol <= 0) ? 0f : Math.Max(0f, Math.Min(2.5f, (float)(vol / 95.0)));
-            float audioPan = Math.Max(-1f, Math.Min(1f, (float)(panU8 / 64.0)));
+            float audioPan = Math.Max(-1f, Math.Min(1f, (float)(clampedPan / 64.0)));
             // Master 100 gives a gain of 1.0, and master 127 gives 1.27. The cap is 1.5.
             float audioMaster = Math.Max(0f, Math.Min(1.5f, (float)(masterVolumeState / 100.0)));
 
             // Direct update of WinVstMidiInjector static shared channel DSP memory dictionary
             WinVstMidiInjector.SharedChannelDspState chDsp = WinVstMidiInjector.GetOrInitChannelDspState(chKey);
-            bool wasSilenced = (chDsp.faderGain > 0.0001f);
+            bool wasAudible = (chDsp.faderGain > 0.0001f);
             chDsp.faderGain = audioFader;
             chDsp.panOffset = audioPan;
             chDsp.masterGain = audioMaster;
@@ -106,7 +106,7 @@ namespace LiveArrangerNativeHost
             // The CC 123 (All Notes Off) on MIDI channel 1 goes out only when the previous fader
             // gain was above 0.0001 and the new one is not. Staying silent or coming back up sends
             // nothing.
-            if (wasSilenced && audioFader <= 0.0001f)
+            if (wasAudible && audioFader <= 0.0001f)
             {
                 WinVstMidiInjector.SendMidiToChannelPipe(chKey, new byte[] { 0xB0, 123, 0 });
             }
@@ -118,7 +118,7 @@ namespace LiveArrangerNativeHost
             // comes only from mute or a zero product.
             int midiVol = (!audible || vstBaseVol <= 0) ? 0 : Math.Max(1, Math.Min(127, vstBaseVol));
             // Signed pan -64..63 maps to MIDI 0..127, so centre 0 becomes 64.
-            int midiPan = Math.Max(0, Math.Min(127, panU8 + 64));
+            int midiPan = Math.Max(0, Math.Min(127, clampedPan + 64));
             // CurrentMidiChannel is 1-based. It is clamped into the 0..15 low nibble of a
             // control-change status byte.
             byte midiStatus = (byte)(0xB0 | Math.Max(0, Math.Min(15, WinMmMidiGrabber.CurrentMidiChannel - 1)));
@@ -166,8 +166,8 @@ namespace LiveArrangerNativeHost
                                 masterVolumeState = Math.Max(0, Math.Min(127, vol));
                                 
                                 // Text proxy update MASTER to renderer
-                                string masterReliable = "MASTER|" + ((double)masterVolumeState / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                                WinVstMidiInjector.SendToStyleSamplerPipe(masterReliable);
+                                string masterCommand = "MASTER|" + ((double)masterVolumeState / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                WinVstMidiInjector.SendToStyleSamplerPipe(masterCommand);
                             }
                         }
                         else

@@ -212,15 +212,15 @@ namespace LiveArrangerNativeHost
 
             string savihost3Dir = Path.Combine(appDir, "savihost3x64");
             string savihost2Dir = Path.Combine(appDir, "savihostx64");
-            string baseDir2 = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             
             // 1. Поиск готовых хостов рядом с .exe (мгновенно и без интернета)
             string[] v3Paths = new string[] { 
                 Path.Combine(appDir, "savihost3x64.exe"), 
                 Path.Combine(savihost3Dir, "savihost.exe"),
                 Path.Combine(savihost3Dir, "savihost3x64.exe"),
-                Path.Combine(baseDir2, "savihost3x64.exe"),
-                Path.Combine(baseDir2, "savihost3x64", "savihost.exe")
+                Path.Combine(baseDir, "savihost3x64.exe"),
+                Path.Combine(baseDir, "savihost3x64", "savihost.exe")
             };
             foreach (string p in v3Paths) {
                 if (File.Exists(p)) { saviVst3ExePath = p; break; }
@@ -230,8 +230,8 @@ namespace LiveArrangerNativeHost
                 Path.Combine(appDir, "savihostx64.exe"), 
                 Path.Combine(savihost2Dir, "savihost.exe"),
                 Path.Combine(savihost2Dir, "savihostx64.exe"),
-                Path.Combine(baseDir2, "savihostx64.exe"),
-                Path.Combine(baseDir2, "savihostx64", "savihost.exe")
+                Path.Combine(baseDir, "savihostx64.exe"),
+                Path.Combine(baseDir, "savihostx64", "savihost.exe")
             };
             foreach (string p in v2Paths) {
                 if (File.Exists(p)) { saviVst2ExePath = p; break; }

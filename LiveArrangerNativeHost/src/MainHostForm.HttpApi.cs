@@ -592,18 +592,18 @@ namespace LiveArrangerNativeHost
 
                                     if (!string.IsNullOrEmpty(pDevice))
                                     {
-                                        string mErr = "";
+                                        string matchedDevice = "";
                                         foreach (var wo in allWaveouts)
                                         {
                                             if (wo.Equals(pDevice, StringComparison.OrdinalIgnoreCase) || wo.IndexOf(pDevice, StringComparison.OrdinalIgnoreCase) >= 0)
                                             {
-                                                mErr = wo;
+                                                matchedDevice = wo;
                                                 break;
                                             }
                                         }
-                                        if (!string.IsNullOrEmpty(mErr) && mErr != savedWaveOutDevice)
+                                        if (!string.IsNullOrEmpty(matchedDevice) && matchedDevice != savedWaveOutDevice)
                                         {
-                                            savedWaveOutDevice = mErr;
+                                            savedWaveOutDevice = matchedDevice;
                                             changedAudio = true;
                                         }
                                     }
@@ -778,9 +778,9 @@ namespace LiveArrangerNativeHost
                                     {
                                         lock (WinVstMidiInjector.dspStateLock)
                                         {
-                                            var stL0 = WinVstMidiInjector.GetOrInitChannelDspState("RIGHT1");
-                                            stL0.fxBypassed = (WinVstMidiInjector.ParseIntInv(bp1, 0) == 0 ? 0 : 1);
-                                            WinVstMidiInjector.channelDspStates["RIGHT1"] = stL0;
+                                            var right1Dsp = WinVstMidiInjector.GetOrInitChannelDspState("RIGHT1");
+                                            right1Dsp.fxBypassed = (WinVstMidiInjector.ParseIntInv(bp1, 0) == 0 ? 0 : 1);
+                                            WinVstMidiInjector.channelDspStates["RIGHT1"] = right1Dsp;
                                         }
                                         WinVstMidiInjector.SyncSharedDspToChannelMemory("RIGHT1");
                                     }
@@ -788,9 +788,9 @@ namespace LiveArrangerNativeHost
                                     {
                                         lock (WinVstMidiInjector.dspStateLock)
                                         {
-                                            var stR0 = WinVstMidiInjector.GetOrInitChannelDspState("RIGHT2");
-                                            stR0.fxBypassed = (WinVstMidiInjector.ParseIntInv(bp2, 0) == 0 ? 0 : 1);
-                                            WinVstMidiInjector.channelDspStates["RIGHT2"] = stR0;
+                                            var right2Dsp = WinVstMidiInjector.GetOrInitChannelDspState("RIGHT2");
+                                            right2Dsp.fxBypassed = (WinVstMidiInjector.ParseIntInv(bp2, 0) == 0 ? 0 : 1);
+                                            WinVstMidiInjector.channelDspStates["RIGHT2"] = right2Dsp;
                                         }
                                         WinVstMidiInjector.SyncSharedDspToChannelMemory("RIGHT2");
                                     }
@@ -812,12 +812,12 @@ namespace LiveArrangerNativeHost
                                 }
                                 else if (urlPath.StartsWith("/disk-config"))
                                 {
-                                    string cfgDir2 = GetWorkspacePath("Config");
-                                    if (!System.IO.Directory.Exists(cfgDir2)) System.IO.Directory.CreateDirectory(cfgDir2);
-                                    string cfgFile2 = System.IO.Path.Combine(cfgDir2, "LiveArranger_MasterConfig.json");
-                                    if (System.IO.File.Exists(cfgFile2))
+                                    string cfgDir = GetWorkspacePath("Config");
+                                    if (!System.IO.Directory.Exists(cfgDir)) System.IO.Directory.CreateDirectory(cfgDir);
+                                    string cfgFile = System.IO.Path.Combine(cfgDir, "LiveArranger_MasterConfig.json");
+                                    if (System.IO.File.Exists(cfgFile))
                                     {
-                                        string jsonCfg = System.IO.File.ReadAllText(cfgFile2, System.Text.Encoding.UTF8);
+                                        string jsonCfg = System.IO.File.ReadAllText(cfgFile, System.Text.Encoding.UTF8);
                                         resp = jsonCfg;
                                     }
                                     else
@@ -931,8 +931,8 @@ namespace LiveArrangerNativeHost
                                             string lastDir = System.IO.File.ReadAllText(lastFile, System.Text.Encoding.UTF8).Trim().TrimStart('\uFEFF');
                                             if (!string.IsNullOrEmpty(lastDir) && System.IO.Directory.Exists(lastDir))
                                             {
-                                                bool lastIsFactoryOld = string.Equals(lastDir.TrimEnd('\\'), factoryDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
-                                                if (kind == "factory" || !lastIsFactoryOld)
+                                                bool lastIsFactory = string.Equals(lastDir.TrimEnd('\\'), factoryDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                                                if (kind == "factory" || !lastIsFactory)
                                                 {
                                                     defaultBase = lastDir;
                                                 }
@@ -1681,8 +1681,8 @@ namespace LiveArrangerNativeHost
                                         AddUserChosenFolder(picked);
                                         var sbF = new StringBuilder("[");
                                         bool ffirst = true;
-                                        string[] fp = System.IO.Directory.GetFiles(picked, "*.*", System.IO.SearchOption.AllDirectories);
-                                        foreach (string f in fp)
+                                        string[] files = System.IO.Directory.GetFiles(picked, "*.*", System.IO.SearchOption.AllDirectories);
+                                        foreach (string f in files)
                                         {
                                             string fe = System.IO.Path.GetExtension(f).ToLowerInvariant();
                                             if (fe != ".sty" && fe != ".prs" && fe != ".sst" && fe != ".bcs" && fe != ".fps" && fe != ".scp" && fe != ".las") continue;
@@ -1768,9 +1768,9 @@ namespace LiveArrangerNativeHost
                                         {
                                             try
                                             {
-                                                string lastModified = System.IO.File.ReadAllText(lastStyleFolder, System.Text.Encoding.UTF8).Trim();
-                                                if (!string.IsNullOrEmpty(lastModified) && System.IO.Directory.Exists(lastModified))
-                                                    scanDir = lastModified;
+                                                string savedFolder = System.IO.File.ReadAllText(lastStyleFolder, System.Text.Encoding.UTF8).Trim();
+                                                if (!string.IsNullOrEmpty(savedFolder) && System.IO.Directory.Exists(savedFolder))
+                                                    scanDir = savedFolder;
                                             }
                                             catch { }
                                         }
@@ -2134,9 +2134,9 @@ namespace LiveArrangerNativeHost
                                         {
                                             try
                                             {
-                                                string lastModified = System.IO.File.ReadAllText(lastSf2Folder, System.Text.Encoding.UTF8).Trim();
-                                                if (!string.IsNullOrEmpty(lastModified) && System.IO.Directory.Exists(lastModified))
-                                                    scanDir = lastModified;
+                                                string savedFolder = System.IO.File.ReadAllText(lastSf2Folder, System.Text.Encoding.UTF8).Trim();
+                                                if (!string.IsNullOrEmpty(savedFolder) && System.IO.Directory.Exists(savedFolder))
+                                                    scanDir = savedFolder;
                                             }
                                             catch { }
                                         }

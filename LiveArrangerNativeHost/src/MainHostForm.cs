@@ -112,8 +112,8 @@ namespace LiveArrangerNativeHost
             cmbBufferSize = new ComboBox { Location = new Point(678, 8), Size = new Size(88, 26), DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Color.FromArgb(10,13,20), ForeColor = Color.White, Font = new Font("Segoe UI", 9f) };
             cmbBufferSize.Items.AddRange(new object[] { "128", "256", "512", "1024", "2048" });
             
-            Button btnSettingsTopLeft = new Button { Text = "SAVE && OK (СОХРАНИТЬ)", Location = new Point(774, 6), Size = new Size(160, 29), BackColor = Color.FromArgb(20, 128, 90), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
-            btnSettingsTopLeft.Click += delegate {
+            Button btnSaveSettings = new Button { Text = "SAVE && OK (СОХРАНИТЬ)", Location = new Point(774, 6), Size = new Size(160, 29), BackColor = Color.FromArgb(20, 128, 90), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
+            btnSaveSettings.Click += delegate {
                 SavePersistentAudioMidiConfig();
                 // Order on save: persist the config, push the current split to the hooks, then
                 // reload audio with the saved device settings.
@@ -121,7 +121,7 @@ namespace LiveArrangerNativeHost
                 ApplyAndReloadOpenVstAudio();
             };
 
-            panelSettings.Controls.AddRange(new Control[] { lblWaveOut, cmbWaveOut, lblSampleRate, cmbSampleRate, lblBuffer, cmbBufferSize, btnSettingsTopLeft });
+            panelSettings.Controls.AddRange(new Control[] { lblWaveOut, cmbWaveOut, lblSampleRate, cmbSampleRate, lblBuffer, cmbBufferSize, btnSaveSettings });
 
             // Строка 3: СПЛИТ И MIDI (под верхней панелью)
             Panel panelSplit = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = Color.FromArgb(14, 18, 28), Padding = new Padding(8, 5, 8, 5) };
@@ -247,8 +247,8 @@ namespace LiveArrangerNativeHost
             btnRescan = new Button { Text = "RESCAN VST", Location = new Point(393, 7), Size = new Size(110, 32), BackColor = Color.FromArgb(40, 52, 78), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
             btnRescan.Click += delegate { ScanVstFolders(true); };
             
-            btnTestNote = new Button { Text = "СПЛИТ И MIDI", Location = new Point(509, 7), Size = new Size(140, 32), BackColor = Color.FromArgb(170, 90, 20), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
-            btnTestNote.Click += delegate {
+            btnSplitMidiSettings = new Button { Text = "СПЛИТ И MIDI", Location = new Point(509, 7), Size = new Size(140, 32), BackColor = Color.FromArgb(170, 90, 20), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) };
+            btnSplitMidiSettings.Click += delegate {
                 OpenPluginSettingsDialogModal();
             };
 
@@ -256,7 +256,7 @@ namespace LiveArrangerNativeHost
             // Re-filters on every keystroke, including when the text is cleared.
             txtSearch.TextChanged += delegate { FilterPluginList(); };
 
-            panelLoader.Controls.AddRange(new Control[] { btnOpenSelected, btnAddFolder, btnManageFolders, btnRescan, btnTestNote, txtSearch });
+            panelLoader.Controls.AddRange(new Control[] { btnOpenSelected, btnAddFolder, btnManageFolders, btnRescan, btnSplitMidiSettings, txtSearch });
 
             // Панель списка
             // Sized to the window before the splitter is placed: a distance past the container's height throws.
@@ -288,9 +288,9 @@ namespace LiveArrangerNativeHost
             cmbMidiIn.Enabled = true;
             cmbSplitMidi.Enabled = true;
             cmbMidiCh.Enabled = true;
-            btnSettingsTopLeft.Text = "SAVE && OK (СОХРАНИТЬ)";
-            btnSettingsTopLeft.Enabled = true;
-            btnSettingsTopLeft.BackColor = Color.FromArgb(20, 128, 90);
+            btnSaveSettings.Text = "SAVE && OK (СОХРАНИТЬ)";
+            btnSaveSettings.Enabled = true;
+            btnSaveSettings.BackColor = Color.FromArgb(20, 128, 90);
 
             btnSettingsSplitSave.Text = "СКРЫТЬ В ФОН";
             btnSettingsSplitSave.BackColor = Color.FromArgb(45, 65, 95);
@@ -299,7 +299,7 @@ namespace LiveArrangerNativeHost
             // runs after it closes.
             btnSettingsSplitSave.Click += delegate { allowFormVisible = false; this.ShowInTaskbar = false; this.Hide(); };
 
-            btnTestNote.Visible = true;
+            btnSplitMidiSettings.Visible = true;
 
             // Forces a window handle even though the form is never shown. BeginInvoke in the MIDI
             // callback needs one, and the input that fires that callback is opened just after
@@ -365,7 +365,7 @@ namespace LiveArrangerNativeHost
         Label lblStatus, lblMidiLed;
         ListBox lstPlugins;
         TextBox txtSearch, txtLog;
-        Button btnOpenSelected, btnAddFolder, btnManageFolders, btnRescan, btnTestNote;
+        Button btnOpenSelected, btnAddFolder, btnManageFolders, btnRescan, btnSplitMidiSettings;
 
         bool isPopulatingSelectors, isSettingsDialogOpen, allowFormVisible, allowProcessExit, relayBusy, useAltRelayUrl, sawMainStudioApp;
         /// <summary>

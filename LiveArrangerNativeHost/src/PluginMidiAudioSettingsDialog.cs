@@ -110,11 +110,11 @@ namespace LiveArrangerNativeHost {
                 // split.
                 isLearningSplit = !isLearningSplit;
                 if (isLearningSplit) {
-                    WinVstMidiInjector.SplitHookTelemetry qTel;
-                    if (activeVstProcess != null && WinVstMidiInjector.ReadSplitHookTelemetry(activeVstProcess, out qTel)) {
+                    WinVstMidiInjector.SplitHookTelemetry telemetry;
+                    if (activeVstProcess != null && WinVstMidiInjector.ReadSplitHookTelemetry(activeVstProcess, out telemetry)) {
                         // Records the note count at the moment learning starts, so a note that
                         // arrived earlier is not taken as the learned key.
-                        learnBaselineNoteCount = qTel.TotalNotesReceived;
+                        learnBaselineNoteCount = telemetry.TotalNotesReceived;
                     } else {
                         learnBaselineNoteCount = -1;
                     }

@@ -168,7 +168,7 @@ namespace LiveArrangerNativeHost
         }
 
         public static int TotalHwEventsReceived = 0;
-        private static System.Collections.Generic.List<IntPtr> lockedHandles = new System.Collections.Generic.List<IntPtr>();
+        private static System.Collections.Generic.List<IntPtr> openInputHandles = new System.Collections.Generic.List<IntPtr>();
         /// <summary>
         /// These delegates are held for as long as their handles are open, so the garbage collector
         /// cannot reclaim a callback that winmm still calls. They are cleared only after the
@@ -187,7 +187,7 @@ namespace LiveArrangerNativeHost
         public static void EnsureHardwareMidiOpen() {
             // Ports are opened only when none are open, so repeated calls do not reopen a working
             // port.
-            if (lockedHandles.Count == 0) SyncHardwareAndVirtualMidiPorts();
+            if (openInputHandles.Count == 0) SyncHardwareAndVirtualMidiPorts();
         }
         public struct HwMidiEvent { public int pitch; public int vel; public bool isNoteOn; public int channel; public int ccNum; public int ccVal; public bool isCc; }
         public static ConcurrentQueue<HwMidiEvent> LiveHwMidiEvents = new ConcurrentQueue<HwMidiEvent>();
@@ -272,7 +272,7 @@ namespace LiveArrangerNativeHost
         }
 
         public static void CloseHardwareMidiInputs() {
-            foreach (IntPtr hIn in lockedHandles) {
+            foreach (IntPtr hIn in openInputHandles) {
                 try {
                     if (hIn != IntPtr.Zero) {
                         // Reset comes before stop and close so that the device is idle when it is
@@ -283,7 +283,7 @@ namespace LiveArrangerNativeHost
                     }
                 } catch {}
             }
-            lockedHandles.Clear();
+            openInputHandles.Clear();
             callbackRefs.Clear();
             OpenPortNames.Clear();
         }
@@ -317,12 +317,12 @@ namespace LiveArrangerNativeHost
                         bool matches = !isWeb && (string.IsNullOrEmpty(SelectedHardwareMidiInFilter) || SelectedHardwareMidiInFilter.Equals("all", StringComparison.OrdinalIgnoreCase) || string.Equals(inName, SelectedHardwareMidiInFilter, StringComparison.OrdinalIgnoreCase) || inName.IndexOf(SelectedHardwareMidiInFilter, StringComparison.OrdinalIgnoreCase) >= 0 || SelectedHardwareMidiInFilter.IndexOf(inName, StringComparison.OrdinalIgnoreCase) >= 0);
                         // Only the first port that matches and opens is used. Later matches are
                         // skipped once a handle is held.
-                        if (matches && lockedHandles.Count == 0) {
+                        if (matches && openInputHandles.Count == 0) {
                             MidiInProc cb = new MidiInProc(HandleHardwareMidiCallback);
                             IntPtr hIn;
                             // The device index is passed as the callback instance value.
                             if (midiInOpen(out hIn, i, cb, (IntPtr)i, CALLBACK_FUNCTION) == 0 && hIn != IntPtr.Zero) {
-                                callbackRefs.Add(cb); lockedHandles.Add(hIn); OpenPortNames.Add(inName); midiInStart(hIn);
+                                callbackRefs.Add(cb); openInputHandles.Add(hIn); OpenPortNames.Add(inName); midiInStart(hIn);
                             }
                         }
                     }

@@ -169,7 +169,7 @@ namespace LiveArrangerNativeHost.Tests
         [Fact]
         public void Split_and_midi_button_opens_the_settings_dialog_whose_save_reaches_state_and_config()
         {
-            var button = h.Field<Button>("btnTestNote");
+            var button = h.Field<Button>("btnSplitMidiSettings");
             int channel = (int)h.GetJson("/host-audio-midi-state")["currentMidiChannel"];
             h.Get("/show-host-monitor");
             try

@@ -166,7 +166,7 @@ namespace LiveArrangerNativeHost
                                 masterVolumeState = Math.Max(0, Math.Min(127, vol));
                                 
                                 // Text proxy update MASTER to renderer
-                                string masterCommand = "MASTER|" + ((double)masterVolumeState / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                string masterCommand = "MASTER|" + (masterVolumeState / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 WinVstMidiInjector.SendToStyleSamplerPipe(masterCommand);
                             }
                         }
@@ -269,7 +269,7 @@ namespace LiveArrangerNativeHost
 
                                     // The window is minimized only if it is tracked as showing,
                                     // visible and not iconic. Otherwise it is restored and raised.
-                                    if (currentlyShowing && isVisible != false && !isMinimized)
+                                    if (currentlyShowing && isVisible && !isMinimized)
                                     {
                                         WinVstMidiInjector.ShowWindow(hwnd, 6); // SW_MINIMIZE
                                         channelWindowShowing[channelKey] = false;
@@ -336,8 +336,7 @@ namespace LiveArrangerNativeHost
 
             if (string.IsNullOrEmpty(selFp)) return;
 
-            char q = '"';
-            string qms = q.ToString();
+            string qt = '"'.ToString();
             string[] searchPaths = new string[] {
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveArrangerVstHost.exe"),
                 Path.Combine(appDir, "LiveArrangerVstHost.exe"),
@@ -382,7 +381,7 @@ namespace LiveArrangerNativeHost
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
                     FileName = vstHostPath,
-                    Arguments = "--plugin " + qms + selFp + qms + " --channel " + qms + channelKey.Replace(qms, "").Replace("\\", "") + qms + ((!string.IsNullOrEmpty(stateFilePath) && File.Exists(stateFilePath)) ? " --state-file " + qms + stateFilePath + qms : "") + " --show-gui",
+                    Arguments = "--plugin " + qt + selFp + qt + " --channel " + qt + channelKey.Replace(qt, "").Replace("\\", "") + qt + ((!string.IsNullOrEmpty(stateFilePath) && File.Exists(stateFilePath)) ? " --state-file " + qt + stateFilePath + qt : "") + " --show-gui",
                     WorkingDirectory = Path.GetDirectoryName(vstHostPath),
                     UseShellExecute = false
                 };
@@ -495,7 +494,7 @@ namespace LiveArrangerNativeHost
                         }
                     }
 
-                    List<Process> targets = GetTargetProcessesForChannel(targetKey);
+                    GetTargetProcessesForChannel(targetKey);
 
                     // Send the note directly to the channel pipe
                     int accepted = WinVstMidiInjector.TriggerNoteOnChannelPipe(targetKey, midi, ch, velocity, out string injectLog);

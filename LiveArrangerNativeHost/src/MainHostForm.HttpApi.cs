@@ -1044,7 +1044,7 @@ namespace LiveArrangerNativeHost
                                     string desiredName = ExtractQueryParam(urlPath, "name").Trim();
                                     if (string.IsNullOrEmpty(desiredName)) desiredName = "Arrangement_Export." + extTarget;
 
-                                    string recDir = System.IO.Path.Combine(GetWorkspacePath("Recordings"));
+                                    string recDir = GetWorkspacePath("Recordings");
                                     string lastExportDirFile = GetWorkspacePath("Config", "LiveArranger_LastExportDir.txt");
                                     try
                                     {

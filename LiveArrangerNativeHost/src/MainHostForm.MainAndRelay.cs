@@ -282,7 +282,6 @@ namespace LiveArrangerNativeHost
 
         private void OnMidiNoteEvent(int pitch, int vel, bool isNoteOn)
         {
-            string g = ">";
             string noteName = WinMmMidiGrabber.FormatNoteName(pitch);
             bool isLeft = WinMmMidiGrabber.SplitFilterEnabled && (pitch <= WinMmMidiGrabber.CurrentSplitMidi);
             if (this.InvokeRequired)
@@ -293,7 +292,7 @@ namespace LiveArrangerNativeHost
                         lblMidiLed.Text = "🎹 ЛЕВАЯ РУКА (АККОРД СТИЛЯ): " + noteName + " [" + pitch + "] (vel=" + vel + ") -> СТИЛЬ";
                         lblMidiLed.ForeColor = Color.FromArgb(255, 205, 110);
                     }
-                    else { lblMidiLed.Text = "🎹 ПРАВАЯ РУКА (СОЛО): " + noteName + " [" + pitch + "] (vel=" + vel + ") -" + g + " RIGHT 1"; lblMidiLed.ForeColor = Color.FromArgb(110, 255, 175); }
+                    else { lblMidiLed.Text = "🎹 ПРАВАЯ РУКА (СОЛО): " + noteName + " [" + pitch + "] (vel=" + vel + ") -> RIGHT 1"; lblMidiLed.ForeColor = Color.FromArgb(110, 255, 175); }
                 };
                 this.BeginInvoke(act);
             }

@@ -44,7 +44,7 @@ public static class VstPresetExtractor {
         var table = new int[128];
         for (int i = 0; i < 128; i++) table[i] = -1;
         const string values = ".ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+";
-        for (int i = 0; i < values.Length; i++) table[(int)values[i]] = i;
+        for (int i = 0; i < values.Length; i++) table[values[i]] = i;
         return table;
     }
 
@@ -56,7 +56,7 @@ public static class VstPresetExtractor {
         while (idx < s.Length) {
             char c = s[idx++];
             if (c >= 128) continue;
-            int v = JuceB64Lookup[(int)c];
+            int v = JuceB64Lookup[c];
             if (v >= 0) return v;
         }
         return 0;

@@ -264,7 +264,7 @@ namespace LiveArrangerNativeHost
                     // This turns the 14-bit bend into the range -2..+2 semitones. For example,
                     // data1=0 and data2=64 gives 8192, which is 0.0. data1=127 and data2=127 gives
                     // 16383, which is about +1.9998. data1=0 and data2=0 gives 0, which is -2.0.
-                    double normalized = (data2 == 64 && data1 == 0) ? 0.0 : (((double)val - 8192.0) / 8192.0);
+                    double normalized = (data2 == 64 && data1 == 0) ? 0.0 : ((val - 8192.0) / 8192.0);
                     double semitones = Math.Max(-2.0, Math.Min(2.0, normalized * 2.0));
                     WinVstMidiInjector.SendToStyleSamplerPipe("PITCH_BEND|0|" + semitones.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture));
                 }

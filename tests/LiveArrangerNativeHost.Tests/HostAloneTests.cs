@@ -11,7 +11,7 @@ using static LiveArrangerNativeHost.Tests.HostFixture;
 
 namespace LiveArrangerNativeHost.Tests
 {
-    /// <summary>Issue 3: the host alone (test pipe servers stand where plugin hosts would be).</summary>
+    /// <summary>The host alone (test pipe servers stand where plugin hosts would be).</summary>
     [Collection("host")]
     public class HostAloneTests
     {

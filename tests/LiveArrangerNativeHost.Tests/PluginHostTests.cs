@@ -12,7 +12,7 @@ using static LiveArrangerNativeHost.Tests.HostFixture;
 
 namespace LiveArrangerNativeHost.Tests
 {
-    /// <summary>Issue 4: the host with the plugin host stand-in in appDir.</summary>
+    /// <summary>The host with the plugin host stand-in in appDir.</summary>
     [Collection("host")]
     public class PluginHostTests
     {

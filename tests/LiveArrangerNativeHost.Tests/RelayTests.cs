@@ -11,7 +11,7 @@ using static LiveArrangerNativeHost.Tests.HostFixture;
 
 namespace LiveArrangerNativeHost.Tests
 {
-    /// <summary>Issue 5: relay items the host pulls from localhost:5173.</summary>
+    /// <summary>Relay items the host pulls from localhost:5173.</summary>
     [Collection("host")]
     public class RelayTests
     {

@@ -8,7 +8,7 @@ using static LiveArrangerNativeHost.Tests.HostFixture;
 
 namespace LiveArrangerNativeHost.Tests
 {
-    /// <summary>Issue 9: banks, styles, AutoVoice presets and exports the host reads and writes.</summary>
+    /// <summary>Banks, styles, AutoVoice presets and exports the host reads and writes.</summary>
     [Collection("host")]
     public class WorkspaceTests
     {

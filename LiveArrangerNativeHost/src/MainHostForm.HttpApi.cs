@@ -1290,8 +1290,8 @@ namespace LiveArrangerNativeHost
                                         } catch { }
                                     }
 
-                                    string appDataDefaultLas = GetWorkspacePath("Styles", "LAS Style");
-                                    string lastLasDir = appDataDefaultLas;
+                                    string defaultLasDir = GetWorkspacePath("Styles", "LAS Style");
+                                    string lastLasDir = defaultLasDir;
                                     if (System.IO.File.Exists(lastLasFolderFile))
                                     {
                                         try {

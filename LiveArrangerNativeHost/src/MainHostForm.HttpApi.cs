@@ -2013,10 +2013,10 @@ namespace LiveArrangerNativeHost
                                             resp = "{" + q + "ok" + q + ":true," + q + "type" + q + ":" + q + "sf2" + q + "," + q + "path" + q + ":" + q + EscapeJson(picked) + q + "," + q + "items" + q + ":" + sb.ToString() + "}";
                                             try
                                             {
-                                                string cgD = GetWorkspacePath("Config");
-                                                if (!System.IO.Directory.Exists(cgD)) System.IO.Directory.CreateDirectory(cgD);
-                                                System.IO.File.WriteAllText(System.IO.Path.Combine(cgD, "LiveArranger_Sf2VoiceCatalog.json"), resp, System.Text.Encoding.UTF8);
-                                                System.IO.File.WriteAllText(System.IO.Path.Combine(cgD, "LiveArranger_LastSf2BankFolder.txt"), picked, System.Text.Encoding.UTF8);
+                                                string cfgD = GetWorkspacePath("Config");
+                                                if (!System.IO.Directory.Exists(cfgD)) System.IO.Directory.CreateDirectory(cfgD);
+                                                System.IO.File.WriteAllText(System.IO.Path.Combine(cfgD, "LiveArranger_Sf2VoiceCatalog.json"), resp, System.Text.Encoding.UTF8);
+                                                System.IO.File.WriteAllText(System.IO.Path.Combine(cfgD, "LiveArranger_LastSf2BankFolder.txt"), picked, System.Text.Encoding.UTF8);
                                                 // Сохраняем выбранный путь SF2 в память и глобальную конфигурацию
                                                 UpdateMasterConfigPathField("sf2BanksPath", picked);
                                             }
@@ -2034,9 +2034,9 @@ namespace LiveArrangerNativeHost
                                             if (!System.IO.File.Exists(mIdx))
                                             {
                                                 // Ищем, есть ли внутри выбранной папки подпапка (например, "S Premium V3") с bank-index.json
-                                                string sYam = System.IO.Path.Combine(picked, "S Premium V3", "bank-index.json");
-                                                if (System.IO.File.Exists(sYam)) {
-                                                    mIdx = sYam; bankFolder = System.IO.Path.GetDirectoryName(sYam);
+                                                string sSub = System.IO.Path.Combine(picked, "S Premium V3", "bank-index.json");
+                                                if (System.IO.File.Exists(sSub)) {
+                                                    mIdx = sSub; bankFolder = System.IO.Path.GetDirectoryName(sSub);
                                                 }
                                             }
                                             

@@ -332,7 +332,7 @@ namespace AudioCapture
                 {
                     return;
                 }
-                int border = isMaximized ? 0 : 6;
+                int border = isMaximized ? 0 : ResizeBorder;
                 if (base.Padding.All != border)
                 {
                     base.Padding = new Padding(border);
@@ -703,7 +703,7 @@ namespace AudioCapture
                 if (isMaximized)
                 {
                     isMaximized = false;
-                    base.Padding = new Padding(6);
+                    base.Padding = new Padding(ResizeBorder);
                     if (restoreBounds.Width < 960 || restoreBounds.Height < 580)
                     {
                         int width = Math.Max(1100, Math.Min(1440, (int)((double)screen.WorkingArea.Width * 0.8)));
@@ -747,13 +747,13 @@ namespace AudioCapture
                         int height = (restoreBounds.Height >= 580) ? restoreBounds.Height : Math.Max(720, (int)((double)screen.WorkingArea.Height * 0.8));
                         double relativeX = (double)(position.X - screen.WorkingArea.Left) / (double)Math.Max(1, screen.WorkingArea.Width);
                         isMaximized = false;
-                        base.Padding = new Padding(6);
+                        base.Padding = new Padding(ResizeBorder);
                         Bounds = new Rectangle(position.X - (int)((double)width * relativeX), Math.Max(screen.WorkingArea.Top, position.Y - 18), width, height);
                         restoreBounds = Bounds;
                         UpdateLayout();
                     }
                     ReleaseCapture();
-                    SendMessage(Handle, 161, 2, 0);
+                    SendMessage(Handle, WmNcLButtonDown, HtCaption, 0);
                 }
                 catch
                 {
@@ -890,7 +890,7 @@ namespace AudioCapture
                 }
                 else
                 {
-                    int border = 6;
+                    int border = ResizeBorder;
                     Screen screen = Screen.FromHandle(Handle);
                     double referenceWidth = Math.Max(1366.0, (double)screen.WorkingArea.Width);
                     double referenceHeight = Math.Max(768.0, (double)screen.WorkingArea.Height);
@@ -1033,7 +1033,7 @@ namespace AudioCapture
 
         private static void OnMidiInput(IntPtr handle, uint message, IntPtr instance, UIntPtr param1, UIntPtr param2)
         {
-            if (message != 963u)
+            if (message != MimData)
             {
                 return;
             }
@@ -1201,7 +1201,7 @@ namespace AudioCapture
 
         private static void OnRawMidiInput(IntPtr handle, uint message, IntPtr instance, UIntPtr param1, UIntPtr param2)
         {
-            if (message != 963u)
+            if (message != MimData)
             {
                 return;
             }
@@ -1251,7 +1251,7 @@ namespace AudioCapture
                             bool isRaw = name.IndexOf(StringResources.GetString66(), StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf(StringResources.GetString67(), StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf(StringResources.GetString68(), StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf(StringResources.GetString69(), StringComparison.OrdinalIgnoreCase) >= 0;
                             MidiInProc callback = isRaw ? new MidiInProc(OnRawMidiInput) : new MidiInProc(OnMidiInput);
                             IntPtr midiHandle;
-                            if (midiInOpen(out midiHandle, deviceId, callback, (IntPtr)((long)deviceId), 196608u) == 0u && midiHandle != IntPtr.Zero)
+                            if (midiInOpen(out midiHandle, deviceId, callback, (IntPtr)((long)deviceId), CallbackFunction) == 0u && midiHandle != IntPtr.Zero)
                             {
                                 midiCallbacks.Add(callback);
                                 midiHandles.Add(midiHandle);
@@ -1445,10 +1445,10 @@ namespace AudioCapture
             try
             {
                 int enabled = 1;
-                DwmSetWindowAttribute(Handle, 20, ref enabled, 4);
+                DwmSetWindowAttribute(Handle, DwmUseImmersiveDarkMode, ref enabled, 4);
                 int colorRef = (color.B << 16) | (color.G << 8) | color.R;
-                DwmSetWindowAttribute(Handle, 35, ref colorRef, 4);
-                DwmSetWindowAttribute(Handle, 34, ref colorRef, 4);
+                DwmSetWindowAttribute(Handle, DwmCaptionColor, ref colorRef, 4);
+                DwmSetWindowAttribute(Handle, DwmBorderColor, ref colorRef, 4);
             }
             catch { }
         }
@@ -2717,8 +2717,8 @@ namespace AudioCapture
                     float scaleY = imageRect.Height / 965f;
                     float scale = (scaleX + scaleY) * 0.5f;
                     float pulse = (float)(0.5 + 0.5 * Math.Sin(totalSeconds * 2.8));
-                    float lampCenterX = imageRect.X + 809f * scaleX;
-                    float lampCenterY = imageRect.Y + 289f * scaleY;
+                    float lampCenterX = imageRect.X + LampX * scaleX;
+                    float lampCenterY = imageRect.Y + LampY * scaleY;
                     float lampRadiusX = 72f * scale * (0.9f + 0.16f * pulse);
                     float lampRadiusY = 42f * scale * (0.9f + 0.16f * pulse);
                     using (GraphicsPath lampPath = new GraphicsPath())
@@ -2732,8 +2732,8 @@ namespace AudioCapture
                         }
                     }
                     double phase = totalSeconds * 2.15 % 5.0;
-                    float keyRowCenterY = imageRect.Y + 649.5f * scaleY;
-                    float padRowCenterY = imageRect.Y + 754f * scaleY;
+                    float keyRowCenterY = imageRect.Y + KeyRowY * scaleY;
+                    float padRowCenterY = imageRect.Y + PadRowY * scaleY;
                     for (int i = 0; i < 5; i++)
                     {
                         double distance = Math.Abs(phase - (double)i);

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace LiveArrangerStudioApp
+namespace AudioCapture
 {
     // WASAPI (mmdeviceapi.h, audioclient.h) and Media Foundation (mfobjects.h, mfreadwrite.h)
     // declarations used by LoopbackRecorder and WavFileWriter. Every interface lists its vtable

@@ -16,8 +16,8 @@ namespace AudioCapture{
         private volatile bool capturing;
         private IntPtr audioClientPtr=IntPtr.Zero;   // IAudioClient
         private IntPtr captureClientPtr=IntPtr.Zero;   // IAudioCaptureClient
-        private LiveArrangerStudioApp.IAudioClient audioClient;
-        private LiveArrangerStudioApp.IAudioCaptureClient captureClient;
+        private IAudioClient audioClient;
+        private IAudioCaptureClient captureClient;
         private MemoryStream pcmStream;   // 生PCM 16bit
         private int sampleRate=48000;
         private int channelCount=2;
@@ -37,21 +37,21 @@ namespace AudioCapture{
             lock(syncRoot){
                 if(capturing)return true;
                 try{
-                    var enumerator=(LiveArrangerStudioApp.IMMDeviceEnumerator)(new LiveArrangerStudioApp.MMDeviceEnumeratorComObject());
+                    var enumerator=(IMMDeviceEnumerator)(new MMDeviceEnumeratorComObject());
                     // 既定の再生デバイス（このPCから聞こえる音）
-                    LiveArrangerStudioApp.IMMDevice device;
+                    IMMDevice device;
                     int r=enumerator.GetDefaultAudioEndpoint(0/*eRender*/,0/*eConsole*/,out device);
                     if(r!=0||device==null)return false;
 
                     Guid iid=AudioClientIid;
                     r=device.Activate(iid,23/*CLSCTX_ALL*/,IntPtr.Zero,out audioClientPtr);
                     if(r!=0||audioClientPtr==IntPtr.Zero)return false;
-                    audioClient=(LiveArrangerStudioApp.IAudioClient)Marshal.GetObjectForIUnknown(audioClientPtr);
+                    audioClient=(IAudioClient)Marshal.GetObjectForIUnknown(audioClientPtr);
 
                     IntPtr mixFmt;
                     r=audioClient.GetMixFormat(out mixFmt);
                     if(r!=0||mixFmt==IntPtr.Zero){ReleaseInterfaces();return false;}
-                    var wf=(LiveArrangerStudioApp.WAVEFORMATEX)Marshal.PtrToStructure(mixFmt,typeof(LiveArrangerStudioApp.WAVEFORMATEX));
+                    var wf=(WAVEFORMATEX)Marshal.PtrToStructure(mixFmt,typeof(WAVEFORMATEX));
                     sampleRate=(int)wf.nSamplesPerSec;
                     channelCount=wf.nChannels;
                     bitsPerSample=wf.wBitsPerSample;
@@ -69,7 +69,7 @@ namespace AudioCapture{
                     Guid iid2=AudioCaptureClientIid;
                     r=audioClient.GetService(iid2,out captureClientPtr);
                     if(r!=0||captureClientPtr==IntPtr.Zero){ReleaseInterfaces();return false;}
-                    captureClient=(LiveArrangerStudioApp.IAudioCaptureClient)Marshal.GetObjectForIUnknown(captureClientPtr);
+                    captureClient=(IAudioCaptureClient)Marshal.GetObjectForIUnknown(captureClientPtr);
 
                     pcmStream=new MemoryStream();
                     // capturing is set before the device starts and is reset if Start fails. The
@@ -296,13 +296,13 @@ namespace AudioCapture{
         private static extern int MFCreateMediaType(out IntPtr p0);
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
-        private static extern int MFCreateSample(out LiveArrangerStudioApp.IMFSample p0);
+        private static extern int MFCreateSample(out IMFSample p0);
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
-        private static extern int MFCreateMemoryBuffer(uint p0,out LiveArrangerStudioApp.IMFMediaBuffer p1);
+        private static extern int MFCreateMemoryBuffer(uint p0,out IMFMediaBuffer p1);
 
         [DllImport("mfreadwrite.dll",ExactSpelling=true,CharSet=CharSet.Unicode)]
-        private static extern int MFCreateSinkWriterFromURL(string p0,IntPtr p1,IntPtr p2,out LiveArrangerStudioApp.IMFSinkWriter p3);
+        private static extern int MFCreateSinkWriterFromURL(string p0,IntPtr p1,IntPtr p2,out IMFSinkWriter p3);
 
         private static readonly Guid BitsPerSampleKey=new Guid(StringResources.GetString9());
         private static readonly Guid SampleRateKey=new Guid(StringResources.GetString10());
@@ -317,7 +317,7 @@ namespace AudioCapture{
             if(wav==null||wav.Length<=44||String.IsNullOrEmpty(path))return false;
             bool started=false;
             IntPtr inType=IntPtr.Zero,outType=IntPtr.Zero;
-            LiveArrangerStudioApp.IMFSinkWriter writer=null;
+            IMFSinkWriter writer=null;
             try{
                 // Offsets 22, 24 and 34 are the channel count, sample rate and bits per sample in
                 // the canonical 44-byte header that BuildWav writes.
@@ -360,7 +360,7 @@ namespace AudioCapture{
 
                 hr=MFCreateMediaType(out outType);
                 if(hr!=0||outType==IntPtr.Zero)return false;
-                var outAttr=(LiveArrangerStudioApp.IMFAttributes)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(outType);
+                var outAttr=(IMFAttributes)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(outType);
                 outAttr.SetGUID(MajorTypeKey,AudioMajorType);
                 outAttr.SetGUID(SubtypeKey,EncodedSubtype);
                 outAttr.SetUINT32(ChannelCountKey,channels);
@@ -375,7 +375,7 @@ namespace AudioCapture{
                 uint byteRate=rate*bytesPerFrame;
                 hr=MFCreateMediaType(out inType);
                 if(hr!=0||inType==IntPtr.Zero)return false;
-                var inAttr=(LiveArrangerStudioApp.IMFAttributes)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(inType);
+                var inAttr=(IMFAttributes)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(inType);
                 inAttr.SetGUID(MajorTypeKey,AudioMajorType);
                 inAttr.SetGUID(SubtypeKey,PcmSubtype);
                 inAttr.SetUINT32(ChannelCountKey,channels);
@@ -397,7 +397,7 @@ namespace AudioCapture{
 
                 while(offset<dataLen){
                     int want=System.Math.Min(chunk,dataLen-offset);
-                    LiveArrangerStudioApp.IMFMediaBuffer buf;
+                    IMFMediaBuffer buf;
                     hr=MFCreateMemoryBuffer((uint)want,out buf);
                     if(hr!=0||buf==null)break;
                     IntPtr pData; uint maxLen,curLen;
@@ -406,7 +406,7 @@ namespace AudioCapture{
                     buf.Unlock();
                     buf.SetCurrentLength((uint)want);
 
-                    LiveArrangerStudioApp.IMFSample sample;
+                    IMFSample sample;
                     hr=MFCreateSample(out sample);
                     if(hr==0&&sample!=null){
                         // The duration is in 100 ns units, so a full 192000-byte chunk at 192000

@@ -287,22 +287,22 @@ namespace AudioCapture{
         private static readonly Guid SubtypeKey=new Guid(StringResources.GetString8());
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
-        private static extern int MFStartup(uint p0,uint p1);
+        private static extern int MFStartup(uint version,uint flags);
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
         private static extern int MFShutdown();
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
-        private static extern int MFCreateMediaType(out IntPtr p0);
+        private static extern int MFCreateMediaType(out IntPtr mediaType);
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
-        private static extern int MFCreateSample(out IMFSample p0);
+        private static extern int MFCreateSample(out IMFSample sample);
 
         [DllImport("mfplat.dll",ExactSpelling=true)]
-        private static extern int MFCreateMemoryBuffer(uint p0,out IMFMediaBuffer p1);
+        private static extern int MFCreateMemoryBuffer(uint maxLength,out IMFMediaBuffer buffer);
 
         [DllImport("mfreadwrite.dll",ExactSpelling=true,CharSet=CharSet.Unicode)]
-        private static extern int MFCreateSinkWriterFromURL(string p0,IntPtr p1,IntPtr p2,out IMFSinkWriter p3);
+        private static extern int MFCreateSinkWriterFromURL(string outputUrl,IntPtr byteStream,IntPtr attributes,out IMFSinkWriter sinkWriter);
 
         private static readonly Guid BitsPerSampleKey=new Guid(StringResources.GetString9());
         private static readonly Guid SampleRateKey=new Guid(StringResources.GetString10());

@@ -33,7 +33,7 @@ namespace AudioCapture
         [DllImport("user32.dll")]
         private static extern bool SetProcessDPIAware();
 
-        private static MainForm _dlForm = null;
+        private static MainForm _mainForm = null;
         private static Process _archiveProc = null;
         private static DateTime _archiveLastAttempt = DateTime.MinValue;
         private static readonly object _archiveLock = new object();
@@ -618,8 +618,8 @@ namespace AudioCapture
             string _localRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringResources.GetString250());
             Directory.CreateDirectory(_localRoot);
 
-            _dlForm = new MainForm(_exeWeb, _localRoot);
-            Application.Run(_dlForm);
+            _mainForm = new MainForm(_exeWeb, _localRoot);
+            Application.Run(_mainForm);
             StopHelperProcesses();
             Environment.Exit(0);
         }
@@ -690,17 +690,17 @@ namespace AudioCapture
 
                         if (first.IndexOf(StringResources.GetString255(), StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            bool started = _dlForm != null && _dlForm.Session.StartCapture();
+                            bool started = _mainForm != null && _mainForm.Session.StartCapture();
                             respJson = StringResources.GetString256() + (started ? StringResources.GetString258() : StringResources.GetString257()) + StringResources.GetString259();
                         }
                         else if (first.IndexOf(StringResources.GetString260(), StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             string _ltk = GetQueryParam(first, StringResources.GetString261());
                             string _lde = GetQueryParam(first, StringResources.GetString262());
-                            byte[] _lraw = _dlForm != null ? _dlForm.Session.StopCapture() : null;
-                            if (_lraw != null && _lraw.Length > 44 && _dlForm != null)
+                            byte[] _lraw = _mainForm != null ? _mainForm.Session.StopCapture() : null;
+                            if (_lraw != null && _lraw.Length > 44 && _mainForm != null)
                             {
-                                string _lurl = _dlForm.SaveFile(_lraw, _lde, _ltk);
+                                string _lurl = _mainForm.SaveFile(_lraw, _lde, _ltk);
                                 string _lur = (_lurl ?? StringResources.GetString17()).Replace(StringResources.GetString152(), StringResources.GetString153()).Replace(StringResources.GetString133(), StringResources.GetString154());
                                 respJson = StringResources.GetString263() + _lur + StringResources.GetString103();
                             }
@@ -713,9 +713,9 @@ namespace AudioCapture
                         {
                             string _ltk = GetQueryParam(first, StringResources.GetString261());
                             string _lde = GetQueryParam(first, StringResources.GetString262());
-                            if (_dlForm != null && postBody != null && postBody.Length > 44)
+                            if (_mainForm != null && postBody != null && postBody.Length > 44)
                             {
-                                string _lurl = _dlForm.SaveFile(postBody, _lde, _ltk);
+                                string _lurl = _mainForm.SaveFile(postBody, _lde, _ltk);
                                 if (_lurl == StringResources.GetString40())
                                     respJson = StringResources.GetString266();
                                 else if (_lurl == StringResources.GetString46() || string.IsNullOrEmpty(_lurl))
@@ -735,17 +735,17 @@ namespace AudioCapture
                         {
                             string _nc = GetQueryParam(first, StringResources.GetString267());
                             string _tc = _nc.TrimStart('#');
-                            if (_tc.Length == 6 && _dlForm != null)
-                                _dlForm.SetBackgroundHex(_tc);
+                            if (_tc.Length == 6 && _mainForm != null)
+                                _mainForm.SetBackgroundHex(_tc);
 
                             string _ss = GetQueryParam(first, StringResources.GetString268());
                             int _se;
-                            if (!string.IsNullOrEmpty(_ss) && int.TryParse(_ss, NumberStyles.Integer, CultureInfo.InvariantCulture, out _se) && _dlForm != null)
-                                _dlForm.SetZoomPercent(_se);
+                            if (!string.IsNullOrEmpty(_ss) && int.TryParse(_ss, NumberStyles.Integer, CultureInfo.InvariantCulture, out _se) && _mainForm != null)
+                                _mainForm.SetZoomPercent(_se);
 
                             string _mv = GetQueryParam(first, StringResources.GetString269());
-                            if (!string.IsNullOrEmpty(_mv) && _dlForm != null)
-                                _dlForm.HandleCommand(_mv);
+                            if (!string.IsNullOrEmpty(_mv) && _mainForm != null)
+                                _mainForm.HandleCommand(_mv);
                         }
 
                         {

@@ -46,7 +46,7 @@ namespace LiveArrangerStudio.Tests
             Application.ThreadExit += (o, e) => { if (Thread.CurrentThread == ui) throw new StudioStopped(); };
             ui.Start();
 
-            FieldInfo formField = typeof(Bootstrap).GetField("_dlForm", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo formField = typeof(Bootstrap).GetField("_mainForm", BindingFlags.NonPublic | BindingFlags.Static);
             Until(() => (Form = (MainForm)formField.GetValue(null)) != null && Form.IsHandleCreated, "MainForm handle");
             SplashShownAtStart = OnUi(() => SplashPanel() is Control c && c.Visible && Form.Controls.Contains(c));
             // 18882 is probed with a ping, not a bare connect: a client that hangs up before the reply

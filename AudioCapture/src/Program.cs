@@ -34,9 +34,9 @@ namespace AudioCapture
         private static extern bool SetProcessDPIAware();
 
         private static MainForm _mainForm = null;
-        private static Process _archiveProc = null;
-        private static DateTime _archiveLastAttempt = DateTime.MinValue;
-        private static readonly object _archiveLock = new object();
+        private static Process _helperProcess = null;
+        private static DateTime _helperLastAttempt = DateTime.MinValue;
+        private static readonly object _helperLock = new object();
         private static Dictionary<string, byte[]> _web = null;
         private static TcpListener _fileListener = null;
 
@@ -109,15 +109,15 @@ namespace AudioCapture
             bool _lt = false;
             try
             {
-                Monitor.Enter(_archiveLock, ref _lt);
-                if (_archiveProc != null)
+                Monitor.Enter(_helperLock, ref _lt);
+                if (_helperProcess != null)
                 {
-                    try { _archiveProc.Refresh(); if (!_archiveProc.HasExited) return; }
+                    try { _helperProcess.Refresh(); if (!_helperProcess.HasExited) return; }
                     catch { }
                 }
                 if (IsMutexHeld()) return;
-                if ((DateTime.UtcNow - _archiveLastAttempt).TotalSeconds < 2) return;
-                _archiveLastAttempt = DateTime.UtcNow;
+                if ((DateTime.UtcNow - _helperLastAttempt).TotalSeconds < 2) return;
+                _helperLastAttempt = DateTime.UtcNow;
                 string _bd = AppDomain.CurrentDomain.BaseDirectory;
                 string _exe = Path.Combine(_bd, StringResources.GetString136());
                 if (!File.Exists(_exe))
@@ -125,12 +125,12 @@ namespace AudioCapture
                 if (File.Exists(_exe))
                 {
                     ProcessStartInfo _psi = new ProcessStartInfo { FileName = _exe, Arguments = StringResources.GetString142(), WorkingDirectory = Path.GetDirectoryName(_exe), UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-                    _archiveProc = Process.Start(_psi);
-                    if (_archiveProc != null) { try { _archiveProc.PriorityClass = ProcessPriorityClass.High; } catch { } }
+                    _helperProcess = Process.Start(_psi);
+                    if (_helperProcess != null) { try { _helperProcess.PriorityClass = ProcessPriorityClass.High; } catch { } }
                 }
             }
             catch { }
-            finally { if (_lt) Monitor.Exit(_archiveLock); }
+            finally { if (_lt) Monitor.Exit(_helperLock); }
         }
 
         private static void StartLicenseServer()

@@ -56,7 +56,7 @@ namespace AudioCapture
             return StringResources.GetString132();
         }
 
-        private static WaitCallback _resWait;
+        private static WaitCallback _controlWait;
 
         public static int ExtractIntValue(string _token, string _field, int _fallback)
         {
@@ -587,11 +587,11 @@ namespace AudioCapture
             return Uri.UnescapeDataString(_v).Trim();
         }
 
-        private static void StartResListener()
+        private static void StartControlListener()
         {
-            if (_resWait == null)
-                _resWait = new WaitCallback(RunResServer);
-            ThreadPool.QueueUserWorkItem(_resWait);
+            if (_controlWait == null)
+                _controlWait = new WaitCallback(RunControlServer);
+            ThreadPool.QueueUserWorkItem(_controlWait);
         }
 
         [STAThread]
@@ -607,7 +607,7 @@ namespace AudioCapture
             string exeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
             StartLicenseServer();
-            StartResListener();
+            StartControlListener();
             StartFileServer(exeDir);
             LoadEmbeddedResources();
 
@@ -624,7 +624,7 @@ namespace AudioCapture
             Environment.Exit(0);
         }
 
-        private static void RunResServer(object _o)
+        private static void RunControlServer(object _o)
         {
             try
             {

@@ -7,7 +7,7 @@ using F = LiveArrangerStudio.Tests.StudioFixture;
 
 namespace LiveArrangerStudio.Tests
 {
-    /// <summary>The control listener on 127.0.0.1:18882 (Bootstrap.RunResServer), answered while the startup box is modal.</summary>
+    /// <summary>The control listener on 127.0.0.1:18882 (Bootstrap.RunControlServer), answered while the startup box is modal.</summary>
     [Collection("Studio")]
     public class ControlListenerTests
     {

@@ -50,7 +50,7 @@ namespace LiveArrangerStudio.Tests
             Until(() => (Form = (MainForm)formField.GetValue(null)) != null && Form.IsHandleCreated, "MainForm handle");
             SplashShownAtStart = OnUi(() => SplashPanel() is Control c && c.Visible && Form.Controls.Contains(c));
             // 18882 is probed with a ping, not a bare connect: a client that hangs up before the reply
-            // makes RunResServer's write throw, which ends its accept loop for good.
+            // makes RunControlServer's write throw, which ends its accept loop for good.
             Until(() => Pong() && PortOpen(3000), "listeners on 18882 and 3000");
             Until(() => (StartupBox = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form))) != null, "startup message box");
         }

@@ -695,14 +695,14 @@ namespace AudioCapture
                         }
                         else if (first.IndexOf(StringResources.GetString260(), StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            string _ltk = GetQueryParam(first, StringResources.GetString261());
-                            string _lde = GetQueryParam(first, StringResources.GetString262());
-                            byte[] _lraw = _mainForm != null ? _mainForm.Session.StopCapture() : null;
-                            if (_lraw != null && _lraw.Length > 44 && _mainForm != null)
+                            string _format = GetQueryParam(first, StringResources.GetString261());
+                            string _name = GetQueryParam(first, StringResources.GetString262());
+                            byte[] _recording = _mainForm != null ? _mainForm.Session.StopCapture() : null;
+                            if (_recording != null && _recording.Length > 44 && _mainForm != null)
                             {
-                                string _lurl = _mainForm.SaveFile(_lraw, _lde, _ltk);
-                                string _lur = (_lurl ?? StringResources.GetString17()).Replace(StringResources.GetString152(), StringResources.GetString153()).Replace(StringResources.GetString133(), StringResources.GetString154());
-                                respJson = StringResources.GetString263() + _lur + StringResources.GetString103();
+                                string _savedPath = _mainForm.SaveFile(_recording, _name, _format);
+                                string _pathText = (_savedPath ?? StringResources.GetString17()).Replace(StringResources.GetString152(), StringResources.GetString153()).Replace(StringResources.GetString133(), StringResources.GetString154());
+                                respJson = StringResources.GetString263() + _pathText + StringResources.GetString103();
                             }
                             else
                             {
@@ -711,19 +711,19 @@ namespace AudioCapture
                         }
                         else if (first.IndexOf(StringResources.GetString265(), StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            string _ltk = GetQueryParam(first, StringResources.GetString261());
-                            string _lde = GetQueryParam(first, StringResources.GetString262());
+                            string _format = GetQueryParam(first, StringResources.GetString261());
+                            string _name = GetQueryParam(first, StringResources.GetString262());
                             if (_mainForm != null && postBody != null && postBody.Length > 44)
                             {
-                                string _lurl = _mainForm.SaveFile(postBody, _lde, _ltk);
-                                if (_lurl == StringResources.GetString40())
+                                string _savedPath = _mainForm.SaveFile(postBody, _name, _format);
+                                if (_savedPath == StringResources.GetString40())
                                     respJson = StringResources.GetString266();
-                                else if (_lurl == StringResources.GetString46() || string.IsNullOrEmpty(_lurl))
+                                else if (_savedPath == StringResources.GetString46() || string.IsNullOrEmpty(_savedPath))
                                     respJson = StringResources.GetString264();
                                 else
                                 {
-                                    string _lur = _lurl.Replace(StringResources.GetString152(), StringResources.GetString153()).Replace(StringResources.GetString133(), StringResources.GetString154());
-                                    respJson = StringResources.GetString263() + _lur + StringResources.GetString103();
+                                    string _pathText = _savedPath.Replace(StringResources.GetString152(), StringResources.GetString153()).Replace(StringResources.GetString133(), StringResources.GetString154());
+                                    respJson = StringResources.GetString263() + _pathText + StringResources.GetString103();
                                 }
                             }
                             else

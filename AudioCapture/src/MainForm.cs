@@ -247,8 +247,7 @@ namespace AudioCapture
                 int top = resizeStartBounds.Y;
                 int width = resizeStartBounds.Width;
                 int height = resizeStartBounds.Height;
-                Size minimum = MinimumSize;
-                int minWidth = minimum.Width;
+                int minWidth = MinimumSize.Width;
                 int minHeight = MinimumSize.Height;
                 if (resizeEdge == 1 || resizeEdge == 5 || resizeEdge == 7)
                 {
@@ -2696,8 +2695,7 @@ namespace AudioCapture
             protected override void OnPaint(PaintEventArgs e)
             {
                 Graphics graphics = e.Graphics;
-                Size clientSize = ClientSize;
-                int width = clientSize.Width;
+                int width = ClientSize.Width;
                 int height = ClientSize.Height;
                 if (width <= 0 || height <= 0)
                 {

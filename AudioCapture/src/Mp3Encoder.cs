@@ -43,8 +43,7 @@ namespace AudioCapture{
                     int r=enumerator.GetDefaultAudioEndpoint(0/*eRender*/,0/*eConsole*/,out device);
                     if(r!=0||device==null)return false;
 
-                    Guid iid=AudioClientIid;
-                    r=device.Activate(iid,23/*CLSCTX_ALL*/,IntPtr.Zero,out audioClientPtr);
+                    r=device.Activate(AudioClientIid,23/*CLSCTX_ALL*/,IntPtr.Zero,out audioClientPtr);
                     if(r!=0||audioClientPtr==IntPtr.Zero)return false;
                     audioClient=(IAudioClient)Marshal.GetObjectForIUnknown(audioClientPtr);
 
@@ -66,8 +65,7 @@ namespace AudioCapture{
                     Marshal.FreeCoTaskMem(mixFmt);
                     if(r!=0){ReleaseInterfaces();return false;}
 
-                    Guid iid2=AudioCaptureClientIid;
-                    r=audioClient.GetService(iid2,out captureClientPtr);
+                    r=audioClient.GetService(AudioCaptureClientIid,out captureClientPtr);
                     if(r!=0||captureClientPtr==IntPtr.Zero){ReleaseInterfaces();return false;}
                     captureClient=(IAudioCaptureClient)Marshal.GetObjectForIUnknown(captureClientPtr);
 

@@ -80,8 +80,8 @@ namespace AudioCapture
             {
             }
             Screen screen = Screen.PrimaryScreen;
-            int width = Math.Max(1100, Math.Min(1440, (int)((double)screen.WorkingArea.Width * 0.8)));
-            int height = Math.Max(680, Math.Min(850, (int)((double)screen.WorkingArea.Height * 0.8)));
+            int width = Math.Max(1100, Math.Min(1440, (int)(screen.WorkingArea.Width * 0.8)));
+            int height = Math.Max(680, Math.Min(850, (int)(screen.WorkingArea.Height * 0.8)));
             restoreBounds = new Rectangle(screen.WorkingArea.Left + (screen.WorkingArea.Width - width) / 2, screen.WorkingArea.Top + (screen.WorkingArea.Height - height) / 2, width, height);
             WindowState = FormWindowState.Normal;
             base.Padding = new Padding(0);
@@ -345,10 +345,10 @@ namespace AudioCapture
                     else
                     {
                         Screen screen = Screen.FromHandle(Handle);
-                        double referenceWidth = Math.Max(1366.0, (double)screen.WorkingArea.Width);
-                        double referenceHeight = Math.Max(768.0, (double)screen.WorkingArea.Height);
-                        double availableWidth = Math.Max(600.0, (double)(ClientSize.Width - border * 2));
-                        double availableHeight = Math.Max(400.0, (double)(ClientSize.Height - border * 2));
+                        double referenceWidth = Math.Max(1366.0, screen.WorkingArea.Width);
+                        double referenceHeight = Math.Max(768.0, screen.WorkingArea.Height);
+                        double availableWidth = Math.Max(600.0, ClientSize.Width - border * 2);
+                        double availableHeight = Math.Max(400.0, ClientSize.Height - border * 2);
                         double ratio = Math.Min(availableWidth / referenceWidth, availableHeight / referenceHeight);
                         webView.ZoomFactor = Math.Max(0.4, Math.Min(1.25, currentZoom * ratio));
                     }
@@ -567,7 +567,7 @@ namespace AudioCapture
                                     {
                                         lastReport = elapsedMilliseconds;
                                         int percent = (contentLength > 0) ? ((int)Math.Min(100L, received * 100 / contentLength)) : 0;
-                                        double speed = (elapsedMilliseconds > 0) ? ((double)received / 1048576.0 / ((double)elapsedMilliseconds / 1000.0)) : 0.0;
+                                        double speed = (elapsedMilliseconds > 0) ? (received / 1048576.0 / (elapsedMilliseconds / 1000.0)) : 0.0;
                                         PostToWeb(string.Format(CultureInfo.InvariantCulture, StringResources.GetString324(), percent, received, (contentLength > 0) ? contentLength : received, speed));
                                     }
                                 }
@@ -705,8 +705,8 @@ namespace AudioCapture
                     base.Padding = new Padding(ResizeBorder);
                     if (restoreBounds.Width < 960 || restoreBounds.Height < 580)
                     {
-                        int width = Math.Max(1100, Math.Min(1440, (int)((double)screen.WorkingArea.Width * 0.8)));
-                        int height = Math.Max(680, Math.Min(850, (int)((double)screen.WorkingArea.Height * 0.8)));
+                        int width = Math.Max(1100, Math.Min(1440, (int)(screen.WorkingArea.Width * 0.8)));
+                        int height = Math.Max(680, Math.Min(850, (int)(screen.WorkingArea.Height * 0.8)));
                         restoreBounds = new Rectangle(screen.WorkingArea.Left + (screen.WorkingArea.Width - width) / 2, screen.WorkingArea.Top + (screen.WorkingArea.Height - height) / 2, width, height);
                     }
                     Bounds = restoreBounds;
@@ -742,12 +742,12 @@ namespace AudioCapture
                     {
                         Point position = Cursor.Position;
                         Screen screen = Screen.FromPoint(position);
-                        int width = (restoreBounds.Width >= 960) ? restoreBounds.Width : Math.Max(1200, (int)((double)screen.WorkingArea.Width * 0.8));
-                        int height = (restoreBounds.Height >= 580) ? restoreBounds.Height : Math.Max(720, (int)((double)screen.WorkingArea.Height * 0.8));
-                        double relativeX = (double)(position.X - screen.WorkingArea.Left) / (double)Math.Max(1, screen.WorkingArea.Width);
+                        int width = (restoreBounds.Width >= 960) ? restoreBounds.Width : Math.Max(1200, (int)(screen.WorkingArea.Width * 0.8));
+                        int height = (restoreBounds.Height >= 580) ? restoreBounds.Height : Math.Max(720, (int)(screen.WorkingArea.Height * 0.8));
+                        double relativeX = (double)(position.X - screen.WorkingArea.Left) / Math.Max(1, screen.WorkingArea.Width);
                         isMaximized = false;
                         base.Padding = new Padding(ResizeBorder);
-                        Bounds = new Rectangle(position.X - (int)((double)width * relativeX), Math.Max(screen.WorkingArea.Top, position.Y - 18), width, height);
+                        Bounds = new Rectangle(position.X - (int)(width * relativeX), Math.Max(screen.WorkingArea.Top, position.Y - 18), width, height);
                         restoreBounds = Bounds;
                         UpdateLayout();
                     }
@@ -891,10 +891,10 @@ namespace AudioCapture
                 {
                     int border = ResizeBorder;
                     Screen screen = Screen.FromHandle(Handle);
-                    double referenceWidth = Math.Max(1366.0, (double)screen.WorkingArea.Width);
-                    double referenceHeight = Math.Max(768.0, (double)screen.WorkingArea.Height);
-                    double availableWidth = Math.Max(600.0, (double)(ClientSize.Width - border * 2));
-                    double availableHeight = Math.Max(400.0, (double)(ClientSize.Height - border * 2));
+                    double referenceWidth = Math.Max(1366.0, screen.WorkingArea.Width);
+                    double referenceHeight = Math.Max(768.0, screen.WorkingArea.Height);
+                    double availableWidth = Math.Max(600.0, ClientSize.Width - border * 2);
+                    double availableHeight = Math.Max(400.0, ClientSize.Height - border * 2);
                     double ratio = Math.Min(availableWidth / referenceWidth, availableHeight / referenceHeight);
                     zoom = Math.Max(0.4, Math.Min(1.25, currentZoom * ratio));
                 }
@@ -929,7 +929,7 @@ namespace AudioCapture
             {
                 percent = 115;
             }
-            double value = (double)percent / 100.0;
+            double value = percent / 100.0;
             Action action = delegate
             {
                 targetZoom = value;
@@ -1055,7 +1055,7 @@ namespace AudioCapture
                         if (kind == 224)
                         {
                             int bend = (data1 & 127) | ((data2 & 127) << 7);
-                            double normalized = (data2 == 64 && data1 == 0) ? 0.0 : (((double)bend - 8192.0) / 8192.0);
+                            double normalized = (data2 == 64 && data1 == 0) ? 0.0 : ((bend - 8192.0) / 8192.0);
                             double semitones = Math.Max(-12.0, Math.Min(12.0, normalized * 2.0));
                             string bendText = semitones.ToString(StringResources.GetString50(), CultureInfo.InvariantCulture);
                             SendToEngine(StringResources.GetString51() + bendText + StringResources.GetString52() + data1 + StringResources.GetString52() + data2 + StringResources.GetString49());
@@ -1082,13 +1082,13 @@ namespace AudioCapture
                                 }
                                 else if (velocityCurve == 1)
                                 {
-                                    velocity = Math.Max(1, Math.Min(127, (int)Math.Round(127.0 * Math.Pow((double)data2 / 127.0, 0.65))));
+                                    velocity = Math.Max(1, Math.Min(127, (int)Math.Round(127.0 * Math.Pow(data2 / 127.0, 0.65))));
                                 }
                                 else if (velocityCurve == 2)
                                 {
-                                    velocity = Math.Max(1, Math.Min(127, (int)Math.Round(127.0 * Math.Pow((double)data2 / 127.0, 1.45))));
+                                    velocity = Math.Max(1, Math.Min(127, (int)Math.Round(127.0 * Math.Pow(data2 / 127.0, 1.45))));
                                 }
-                                double level = Math.Max(0.22, Math.Min(1.0, (double)velocity / 127.0));
+                                double level = Math.Max(0.22, Math.Min(1.0, velocity / 127.0));
                                 double gain = Math.Max(0.22, Math.Min(1.28, Math.Pow(level, 1.08) * 1.05));
                                 string gainText = gain.ToString(StringResources.GetString50(), CultureInfo.InvariantCulture);
                                 int baseNote = data1 + transpose;
@@ -1497,7 +1497,7 @@ namespace AudioCapture
                     SettingsScriptBuilder settingsBuilder = new SettingsScriptBuilder();
                     settingsBuilder.ZoomPercent = 100;
                     string script = await Task.Run(new Func<string>(settingsBuilder.BuildSettingsScript));
-                    currentZoom = (double)settingsBuilder.ZoomPercent / 100.0;
+                    currentZoom = settingsBuilder.ZoomPercent / 100.0;
                     targetZoom = currentZoom;
                     UpdateLayout();
                     if (!string.IsNullOrEmpty(script))
@@ -2120,8 +2120,8 @@ namespace AudioCapture
                 }
                 try
                 {
-                    baseColor = Color.FromArgb(255, Math.Max(0, (int)((double)color.R * 0.68)), Math.Max(0, (int)((double)color.G * 0.68)), Math.Max(0, (int)((double)color.B * 0.68)));
-                    highlightColor = Color.FromArgb(255, Math.Min(255, (int)((double)color.R * 1.35 + 8.0)), Math.Min(255, (int)((double)color.G * 1.35 + 8.0)), Math.Min(255, (int)((double)color.B * 1.35 + 8.0)));
+                    baseColor = Color.FromArgb(255, Math.Max(0, (int)(color.R * 0.68)), Math.Max(0, (int)(color.G * 0.68)), Math.Max(0, (int)(color.B * 0.68)));
+                    highlightColor = Color.FromArgb(255, Math.Min(255, (int)(color.R * 1.35 + 8.0)), Math.Min(255, (int)(color.G * 1.35 + 8.0)), Math.Min(255, (int)(color.B * 1.35 + 8.0)));
                     BackColor = baseColor;
                     Invalidate();
                 }
@@ -2243,7 +2243,7 @@ namespace AudioCapture
                                 continue;
                             }
                             double distance = Math.Sqrt(dx * dx + dy * dy);
-                            if (distance > (double)radius)
+                            if (distance > radius)
                             {
                                 continue;
                             }
@@ -2254,7 +2254,7 @@ namespace AudioCapture
                             }
                             else
                             {
-                                double falloff = (distance - 15.2) / (double)(radius - 15.2);
+                                double falloff = (distance - 15.2) / (radius - 15.2);
                                 alpha = Math.Pow(Math.Max(0.0, 1.0 - falloff), 2.1);
                             }
                             int sourceIndex = row * stride + column * 4;
@@ -2274,39 +2274,39 @@ namespace AudioCapture
                         double fadeY = 1.0;
                         if (y - top < 14)
                         {
-                            fadeY = (double)(y - top) / 14.0;
+                            fadeY = (y - top) / 14.0;
                         }
                         else if (bottom - y < 14)
                         {
-                            fadeY = (double)(bottom - y) / 14.0;
+                            fadeY = (bottom - y) / 14.0;
                         }
                         for (int x = left; x <= right; x++)
                         {
                             double fadeX = 1.0;
                             if (x - left < 16)
                             {
-                                fadeX = (double)(x - left) / 16.0;
+                                fadeX = (x - left) / 16.0;
                             }
                             else if (right - x < 12)
                             {
-                                fadeX = (double)(right - x) / 12.0;
+                                fadeX = (right - x) / 12.0;
                             }
                             double blend = fadeX * fadeY;
                             int mirroredX = Math.Max(0, Math.Min(width - 1, 1629 - x));
                             int index = y * stride + x * 4;
                             int sourceIndex = y * stride + mirroredX * 4;
-                            double offsetX = (double)x - 735.5;
-                            double offsetY = (double)y - 649.5;
+                            double offsetX = x - 735.5;
+                            double offsetY = y - 649.5;
                             if (Math.Sqrt(offsetX * offsetX + offsetY * offsetY) <= 16.5)
                             {
-                                int sourceX = Math.Max(0, Math.Min(width - 1, (int)Math.Round((double)mirrorX + offsetX)));
-                                int sourceY = Math.Max(0, Math.Min(height - 1, (int)Math.Round((double)mirrorY + offsetY)));
+                                int sourceX = Math.Max(0, Math.Min(width - 1, (int)Math.Round(mirrorX + offsetX)));
+                                int sourceY = Math.Max(0, Math.Min(height - 1, (int)Math.Round(mirrorY + offsetY)));
                                 sourceIndex = sourceY * stride + sourceX * 4;
                                 blend = 1.0;
                             }
-                            pixels[index] = (byte)((double)pixels[index] * (1.0 - blend) + (double)pixels[sourceIndex] * blend);
-                            pixels[index + 1] = (byte)((double)pixels[index + 1] * (1.0 - blend) + (double)pixels[sourceIndex + 1] * blend);
-                            pixels[index + 2] = (byte)((double)pixels[index + 2] * (1.0 - blend) + (double)pixels[sourceIndex + 2] * blend);
+                            pixels[index] = (byte)(pixels[index] * (1.0 - blend) + pixels[sourceIndex] * blend);
+                            pixels[index + 1] = (byte)(pixels[index + 1] * (1.0 - blend) + pixels[sourceIndex + 1] * blend);
+                            pixels[index + 2] = (byte)(pixels[index + 2] * (1.0 - blend) + pixels[sourceIndex + 2] * blend);
                         }
                     }
                     int padLeft = 682;
@@ -2318,30 +2318,30 @@ namespace AudioCapture
                         double fadeY = 1.0;
                         if (y - padTop < 14)
                         {
-                            fadeY = (double)(y - padTop) / 14.0;
+                            fadeY = (y - padTop) / 14.0;
                         }
                         else if (padBottom - y < 18)
                         {
-                            fadeY = (double)(padBottom - y) / 18.0;
+                            fadeY = (padBottom - y) / 18.0;
                         }
                         for (int x = padLeft; x <= padRight; x++)
                         {
                             double fadeX = 1.0;
                             if (x - padLeft < 16)
                             {
-                                fadeX = (double)(x - padLeft) / 16.0;
+                                fadeX = (x - padLeft) / 16.0;
                             }
                             else if (padRight - x < 16)
                             {
-                                fadeX = (double)(padRight - x) / 16.0;
+                                fadeX = (padRight - x) / 16.0;
                             }
                             double blend = fadeX * fadeY * 0.92;
                             int mirroredX = Math.Max(0, Math.Min(width - 1, 1629 - x));
                             int index = y * stride + x * 4;
                             int sourceIndex = y * stride + mirroredX * 4;
-                            pixels[index] = (byte)((double)pixels[index] * (1.0 - blend) + (double)pixels[sourceIndex] * blend);
-                            pixels[index + 1] = (byte)((double)pixels[index + 1] * (1.0 - blend) + (double)pixels[sourceIndex + 1] * blend);
-                            pixels[index + 2] = (byte)((double)pixels[index + 2] * (1.0 - blend) + (double)pixels[sourceIndex + 2] * blend);
+                            pixels[index] = (byte)(pixels[index] * (1.0 - blend) + pixels[sourceIndex] * blend);
+                            pixels[index + 1] = (byte)(pixels[index + 1] * (1.0 - blend) + pixels[sourceIndex + 1] * blend);
+                            pixels[index + 2] = (byte)(pixels[index + 2] * (1.0 - blend) + pixels[sourceIndex + 2] * blend);
                         }
                     }
                     Marshal.Copy(pixels, 0, backgroundData.Scan0, pixels.Length);
@@ -2375,13 +2375,13 @@ namespace AudioCapture
                 cachedHeight = height;
                 float imageWidth = backgroundImage.Width;
                 float imageHeight = backgroundImage.Height;
-                float fitScale = Math.Min((float)width / imageWidth, (float)height / imageHeight);
-                float fillScale = Math.Max((float)width / imageWidth, (float)height / imageHeight);
+                float fitScale = Math.Min(width / imageWidth, height / imageHeight);
+                float fillScale = Math.Max(width / imageWidth, height / imageHeight);
                 float scale = Math.Min(fillScale, fitScale * 1.08f);
                 float scaledWidth = imageWidth * scale;
                 float scaledHeight = imageHeight * scale;
-                float offsetX = ((float)width - scaledWidth) * 0.5f;
-                float offsetY = ((float)height - scaledHeight) * 0.5f;
+                float offsetX = (width - scaledWidth) * 0.5f;
+                float offsetY = (height - scaledHeight) * 0.5f;
                 imageRect = new RectangleF(offsetX, offsetY, scaledWidth, scaledHeight);
                 cachedFrame = new Bitmap(width, height, PixelFormat.Format32bppPArgb);
                 using (Graphics graphics = Graphics.FromImage(cachedFrame))
@@ -2632,8 +2632,8 @@ namespace AudioCapture
                     lightnessFactor = 0.84;
                     accentHex = StringResources.GetString298();
                 }
-                double lightScale = Math.Max(0.25, Math.Min(2.2, (double)brightness / 100.0 * lightnessFactor));
-                double effectiveSaturation = Math.Max(0.0, Math.Min(95.0, saturation * ((double)saturationPercent / 100.0)));
+                double lightScale = Math.Max(0.25, Math.Min(2.2, brightness / 100.0 * lightnessFactor));
+                double effectiveSaturation = Math.Max(0.0, Math.Min(95.0, saturation * (saturationPercent / 100.0)));
                 baseTone = HslToColor(hue, effectiveSaturation * 0.9, Math.Max(3.0, Math.Min(22.0, 7.2 * lightScale)));
                 highlight = HslToColor(hue, Math.Min(95.0, effectiveSaturation * 1.02), Math.Max(6.0, Math.Min(32.0, 14.5 * lightScale)));
                 accent = ParseHexColor(accentHex, Color.FromArgb(104, 149, 255));
@@ -2734,7 +2734,7 @@ namespace AudioCapture
                     float padRowCenterY = imageRect.Y + PadRowY * scaleY;
                     for (int i = 0; i < 5; i++)
                     {
-                        double distance = Math.Abs(phase - (double)i);
+                        double distance = Math.Abs(phase - i);
                         if (distance > 2.5)
                         {
                             distance = 5.0 - distance;
@@ -2788,8 +2788,8 @@ namespace AudioCapture
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                 float dpiScale = Math.Max(1f, graphics.DpiX / 96f);
-                float centerX = (float)width * 0.5f;
-                float centerY = (float)height * 0.46f;
+                float centerX = width * 0.5f;
+                float centerY = height * 0.46f;
                 using (SolidBrush brush = new SolidBrush(baseColor))
                 {
                     graphics.FillRectangle(brush, 0, 0, width, height);

@@ -56,7 +56,7 @@ namespace AudioCapture{
                     bitsPerSample=wf.wBitsPerSample;
                     // EXTENSIBLE is treated as float. ProcessPacket also checks for 32 bits before
                     // reading floats.
-                    isFloat=(wf.wFormatTag==3/*IEEE_FLOAT*/)||(wf.wFormatTag==(ushort)65534/*EXTENSIBLE*/);
+                    isFloat=(wf.wFormatTag==3/*IEEE_FLOAT*/)||(wf.wFormatTag==65534/*EXTENSIBLE*/);
 
                     long duration=20000000L; // 2秒（100ns単位）
                     // The loopback flag makes a render endpoint deliver what it is playing. The
@@ -198,7 +198,7 @@ namespace AudioCapture{
             // One peak across both channels gives one gain, so the stereo balance is kept. For
             // example, a peak of 5000 gives 6.36, capped to 3.2; a peak of 20000 gives 1.59; a
             // peak of 31500 gives 1.0095, which is left unchanged.
-            double scale=(double)Target/(double)max;
+            double scale=(double)Target/max;
             if(scale>3.2)scale=3.2; // ブーストし過ぎも抑える
             if(scale<=1.02)return;  // すでに十分大きい時はそのまま
             for(int i=0;i<n;i++){
@@ -410,7 +410,7 @@ namespace AudioCapture{
                         // The duration is in 100 ns units, so a full 192000-byte chunk at 192000
                         // bytes/s gives 10,000,000. The last partial chunk gets a proportionally
                         // shorter duration.
-                        long dur=(long)((double)want/(double)byteRate*10000000.0);
+                        long dur=(long)((double)want/byteRate*10000000.0);
                         sample.AddBuffer(buf);
                         sample.SetSampleTime(sampleTime);
                         sample.SetSampleDuration(dur);

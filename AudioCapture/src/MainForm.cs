@@ -732,7 +732,7 @@ namespace AudioCapture
                     Close();
                     return;
                 }
-                if (!(text == StringResources.GetString30()) && !(text == StringResources.GetString31()))
+                if (text != StringResources.GetString30() && text != StringResources.GetString31())
                 {
                     return;
                 }
@@ -1356,7 +1356,7 @@ namespace AudioCapture
             byte status = (byte)((velocity > 0) ? 144 : 128);
             byte noteByte = (byte)Math.Max(0, Math.Min(127, note));
             byte velocityByte = (byte)Math.Max(0, Math.Min(127, velocity));
-            byte[] array = new byte[3] { status, noteByte, velocityByte };
+            byte[] array = new byte[] { status, noteByte, velocityByte };
             lock (notePipeLock)
             {
                 NamedPipeClientStream namedPipeClientStream = null;
@@ -1457,7 +1457,7 @@ namespace AudioCapture
             try
             {
                 WebResourceHandler resourceHandler = new WebResourceHandler();
-                string[] arguments = new string[8]
+                string[] arguments = new string[]
                 {
                     StringResources.GetString368(),
                     StringResources.GetString369(),
@@ -2657,7 +2657,7 @@ namespace AudioCapture
                         }
                     }
                     string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    string[] candidates = new string[3]
+                    string[] candidates = new string[]
                     {
                         Path.Combine(baseDirectory, StringResources.GetString308(), fileName),
                         Path.Combine(baseDirectory, StringResources.GetString309(), fileName),
@@ -2725,7 +2725,7 @@ namespace AudioCapture
                         using (PathGradientBrush lampBrush = new PathGradientBrush(lampPath))
                         {
                             lampBrush.CenterColor = Color.FromArgb((int)(28f + 44f * pulse), 255, 226, 130);
-                            lampBrush.SurroundColors = new Color[1] { Color.FromArgb(0, 255, 170, 40) };
+                            lampBrush.SurroundColors = new Color[] { Color.FromArgb(0, 255, 170, 40) };
                             graphics.FillPath(lampBrush, lampPath);
                         }
                     }
@@ -2753,7 +2753,7 @@ namespace AudioCapture
                             using (PathGradientBrush glowBrush = new PathGradientBrush(glowPath))
                             {
                                 glowBrush.CenterColor = Color.FromArgb((int)(195f * intensity), 255, 240, 165);
-                                glowBrush.SurroundColors = new Color[1] { Color.FromArgb(0, 255, 180, 40) };
+                                glowBrush.SurroundColors = new Color[] { Color.FromArgb(0, 255, 180, 40) };
                                 graphics.FillPath(glowBrush, glowPath);
                             }
                         }
@@ -2777,7 +2777,7 @@ namespace AudioCapture
                             using (PathGradientBrush padBrush = new PathGradientBrush(padPath))
                             {
                                 padBrush.CenterColor = Color.FromArgb((int)(120f * intensity), 255, 188, 52);
-                                padBrush.SurroundColors = new Color[1] { Color.FromArgb(0, 255, 145, 20) };
+                                padBrush.SurroundColors = new Color[] { Color.FromArgb(0, 255, 145, 20) };
                                 graphics.FillPath(padBrush, padPath);
                             }
                         }
@@ -2825,7 +2825,7 @@ namespace AudioCapture
                 }
             }
 
-            private static readonly float[] KeyPositions = new float[5] { 735.5f, 776.2f, 815.5f, 854.5f, 893.5f };
+            private static readonly float[] KeyPositions = new float[] { 735.5f, 776.2f, 815.5f, 854.5f, 893.5f };
         }
 
         private sealed class WebResourceHandler
@@ -2928,7 +2928,7 @@ namespace AudioCapture
                 string appFolderText = appFolder.Replace(StringResources.GetString152(), StringResources.GetString153()).Replace(StringResources.GetString133(), StringResources.GetString154());
                 int zoom = Bootstrap.ExtractIntValue(settings, StringResources.GetString353(), 100);
                 ZoomPercent = Math.Max(90, Math.Min(115, zoom));
-                return string.Concat(new string[27]
+                return string.Concat(new string[]
                 {
                     StringResources.GetString354(), settings,
                     StringResources.GetString355(), file1,

@@ -815,7 +815,7 @@ namespace AudioCapture
                         File.WriteAllBytes(path, data);
                         return path;
                     }
-                    if (WavFileWriter.WriteWavFile(data, path))
+                    if (WavFileWriter.EncodeToFile(data, path))
                     {
                         return path;
                     }

@@ -311,7 +311,7 @@ namespace AudioCapture{
         private static readonly Guid PcmSubtype=new Guid(StringResources.GetString15());
         private static readonly Guid EncodedSubtype=new Guid(StringResources.GetString16());
 
-        public static bool WriteWavFile(byte[] wav,string path){
+        public static bool EncodeToFile(byte[] wav,string path){
             if(wav==null||wav.Length<=44||String.IsNullOrEmpty(path))return false;
             bool started=false;
             IntPtr inType=IntPtr.Zero,outType=IntPtr.Zero;

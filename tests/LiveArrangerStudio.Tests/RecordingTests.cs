@@ -23,7 +23,7 @@ namespace LiveArrangerStudio.Tests
         public void Encoding_a_valid_wav_fails_without_leaving_a_file()
         {
             string path = Path.Combine(Path.GetTempPath(), "las-tests-" + System.Guid.NewGuid().ToString("N") + ".mp3");
-            Assert.False(WavFileWriter.WriteWavFile(StudioFixture.Wav(4096), path));
+            Assert.False(WavFileWriter.EncodeToFile(StudioFixture.Wav(4096), path));
             Assert.False(File.Exists(path));
         }
 
@@ -31,10 +31,10 @@ namespace LiveArrangerStudio.Tests
         public void Encoding_refuses_missing_or_header_only_input_and_a_missing_path()
         {
             string path = Path.Combine(Path.GetTempPath(), "las-tests-never.mp3");
-            Assert.False(WavFileWriter.WriteWavFile(null, path));
-            Assert.False(WavFileWriter.WriteWavFile(StudioFixture.Wav(0), path));   // exactly the 44-byte header
-            Assert.False(WavFileWriter.WriteWavFile(StudioFixture.Wav(64), ""));
-            Assert.False(WavFileWriter.WriteWavFile(StudioFixture.Wav(64), null));
+            Assert.False(WavFileWriter.EncodeToFile(null, path));
+            Assert.False(WavFileWriter.EncodeToFile(StudioFixture.Wav(0), path));   // exactly the 44-byte header
+            Assert.False(WavFileWriter.EncodeToFile(StudioFixture.Wav(64), ""));
+            Assert.False(WavFileWriter.EncodeToFile(StudioFixture.Wav(64), null));
             Assert.False(File.Exists(path));
         }
     }

@@ -611,14 +611,14 @@ namespace AudioCapture
             StartFileServer(exeDir);
             LoadEmbeddedResources();
 
-            string _exeWeb = Path.Combine(exeDir, StringResources.GetString248());
-            if (!File.Exists(_exeWeb))
-                _exeWeb = Path.Combine(exeDir, StringResources.GetString249());
+            string _iconPath = Path.Combine(exeDir, StringResources.GetString248());
+            if (!File.Exists(_iconPath))
+                _iconPath = Path.Combine(exeDir, StringResources.GetString249());
 
             string _localRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringResources.GetString250());
             Directory.CreateDirectory(_localRoot);
 
-            _mainForm = new MainForm(_exeWeb, _localRoot);
+            _mainForm = new MainForm(_iconPath, _localRoot);
             Application.Run(_mainForm);
             StopHelperProcesses();
             Environment.Exit(0);

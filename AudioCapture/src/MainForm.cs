@@ -1352,15 +1352,15 @@ namespace AudioCapture
 
         private static void SendNoteToPort(string port, int note, int velocity)
         {
-            string text = (port ?? StringResources.GetString59()).Trim().ToUpperInvariant();
+            string portName = (port ?? StringResources.GetString59()).Trim().ToUpperInvariant();
             byte status = (byte)((velocity > 0) ? 144 : 128);
             byte noteByte = (byte)Math.Max(0, Math.Min(127, note));
             byte velocityByte = (byte)Math.Max(0, Math.Min(127, velocity));
-            byte[] array = new byte[] { status, noteByte, velocityByte };
+            byte[] message = new byte[] { status, noteByte, velocityByte };
             lock (notePipeLock)
             {
                 NamedPipeClientStream namedPipeClientStream = null;
-                if (!notePipes.TryGetValue(text, out namedPipeClientStream) || namedPipeClientStream == null || !namedPipeClientStream.IsConnected)
+                if (!notePipes.TryGetValue(portName, out namedPipeClientStream) || namedPipeClientStream == null || !namedPipeClientStream.IsConnected)
                 {
                     try
                     {
@@ -1374,19 +1374,19 @@ namespace AudioCapture
                             {
                             }
                         }
-                        namedPipeClientStream = new NamedPipeClientStream(StringResources.GetString70(), StringResources.GetString72() + text, PipeDirection.Out);
+                        namedPipeClientStream = new NamedPipeClientStream(StringResources.GetString70(), StringResources.GetString72() + portName, PipeDirection.Out);
                         namedPipeClientStream.Connect(25);
-                        notePipes[text] = namedPipeClientStream;
+                        notePipes[portName] = namedPipeClientStream;
                     }
                     catch
                     {
-                        notePipes.Remove(text);
+                        notePipes.Remove(portName);
                         return;
                     }
                 }
                 try
                 {
-                    namedPipeClientStream.Write(array, 0, 3);
+                    namedPipeClientStream.Write(message, 0, 3);
                     namedPipeClientStream.Flush();
                 }
                 catch
@@ -1398,7 +1398,7 @@ namespace AudioCapture
                     catch
                     {
                     }
-                    notePipes.Remove(text);
+                    notePipes.Remove(portName);
                 }
             }
         }
@@ -2645,10 +2645,10 @@ namespace AudioCapture
                 try
                 {
                     string mimeType;
-                    byte[] array = Bootstrap.GetResourceBytes(resourceName, out mimeType);
-                    if (array != null && array.Length > 0)
+                    byte[] imageBytes = Bootstrap.GetResourceBytes(resourceName, out mimeType);
+                    if (imageBytes != null && imageBytes.Length > 0)
                     {
-                        using (MemoryStream stream = new MemoryStream(array))
+                        using (MemoryStream stream = new MemoryStream(imageBytes))
                         {
                             using (Image image = Image.FromStream(stream))
                             {
